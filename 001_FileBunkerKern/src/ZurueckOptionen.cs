@@ -1,0 +1,27 @@
+#pragma warning disable CS8625 // Literale null darf nicht in einen Typ eingetragen werden, der kein zulässiger null-Wert ist.
+using System;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace FileBunker.Kern;
+
+/// <summary>Was das Zurückbringen bewirkt: einen Ordner befüllen, eine Quelle wiederherstellen, eine Version benennen, aus dem Papierkorb holen.</summary>
+public class ZurueckOptionen
+{
+    /// <summary>Ziel außerhalb der ursprünglichen Pfade.</summary>
+    public string? ZielOrdner { get; set; }
+
+    /// <summary>
+    /// The enum Vorhandene is not shown, so this only says it governs how files already present at
+    /// the target are handled.
+    /// </summary>
+    public Vorhandene Vorhandene { get; set; }
+
+    /// <summary>
+    /// Called per entry with the source index and the relative path. When null, no filtering is
+    /// applied.
+    /// </summary>
+    public Func<int,string,bool>? Auswahl { get; set; }
+    public string? Zusatz { get; set; } = "wiederhergestellt";
+}

@@ -1,0 +1,47 @@
+using System;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+
+namespace FileBunker;
+
+static class Program
+{
+    /// <summary>
+    /// Einstiegspunkt des Programms: unter Windows steuern Argumente den Schattenkopien-Dienst,
+    /// sonst startet die Oberfläche, sofern keine andere Instanz läuft.
+    /// </summary>
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        // Schattenkopien-Dienst: ausführen, einrichten oder entfernen
+        if (OperatingSystem.IsWindows() && args.Length > 0)
+        {
+            // Unknown arguments fall through to the normal interface start.
+            switch (args[0])
+            {
+                case "--dienst":
+                    // Blocks until the service control manager stops the service; the interface
+                    // never starts in this mode.
+                    System.ServiceProcess.ServiceBase.Run(new FileBunker.Schattenkopie.Dienst());
+                    return;
+                case "--dienst-einrichten":
+                    // The return value of the setup becomes the process exit code.
+                    Environment.Exit(FileBunker.Schattenkopie.Einrichtung.Einrichten());
+                    return;
+                case "--dienst-entfernen":
+                    Environment.Exit(FileBunker.Schattenkopie.Einrichtung.Entfernen(true));
+                    return;
+            }
+        }
+        // läuft schon eine Instanz, endet ein zweiter Start hier
+        if (!FileBunker.EinzigeInstanz.Beanspruchen())
+            return;
+        // Passes the arguments on; on Windows only the service switches above are consumed.
+        BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>()
+            .UsePlatformDetect()
+            .LogToTrace();
+}
