@@ -53,8 +53,8 @@ public sealed partial class Archiv
     /// Öffnet ein Archiv oder legt es (ohne Rückfrage) neu an. Ob angelegt werden soll,
     /// fragt die Anwendung vorher ab.
     /// </summary>
-    public static async Task<Archiv> OeffnenAsync(IZiel ziel, string passwort, string? cacheOrdner,
-                                                  bool anlegen, CancellationToken abbruch = default)
+    public static async Task<Archiv> OeffnenAsync(IZiel ziel, string passwort, string? cacheOrdner = null,
+                                                  bool anlegen = false, CancellationToken abbruch = default)
     {
         Schluessel schluessel;
         if (await ziel.ExistiertAsync("filebunker.json", abbruch))
@@ -242,6 +242,121 @@ public sealed partial class Archiv
                             Ausnahmen = ausnahmen ?? Ausnahmen.Keine,
                         },
                         fortschritt, abbruch);
+
+    /// <summary>
+    /// Legt eine neue Version an: unveränderte Dateien übernehmen ihre Blöcke aus der letzten
+    /// Version, alle anderen werden in Blöcken gelesen und nur neue Blöcke abgelegt. Danach wird
+    /// die Version geprüft und, wenn sie vollständig ist, nach der Aufbewahrung aufgeräumt.
+    /// </summary>
+    public async Task<BackupBericht> SichernAsync(
+        IReadOnlyList<string> quellen, SicherungsOptionen optionen,
+        IProgress<KernFortschritt>? fortschritt, CancellationToken abbruch = default)
+    {
+        var jetzt = DateTime.UtcNow;
+        var version = new SicherungsVersion { Programm = "FileBunker", Zeit = jetzt };
+        var warnungen = new List<string>();
+        var gefunden = new List<(int Quelle, FileInfo Info, string Pfad)>();
+
+        fortschritt?.Report(new KernFortschritt(Phase.Vorbereiten, 0, 0, 0, 0, ""));
+        foreach (var q in quellen)
+        {
+            var quelle = Normalisieren(q);
+            if (!Directory.Exists(quelle)) throw new QuelleFehltException(q);
+            version.Quellen.Add(quelle);
+            Durchsuchen(version.Quellen.Count - 1, new DirectoryInfo(quelle), "", version, gefunden, warnungen,
+                        optionen.Ausnahmen, fortschritt, abbruch);
+        }
+
+        // Die letzte Version je Quellordner und Pfad: was gleich groß und gleich alt ist, wird nicht gelesen.
+        var letzte = await LetzteVersionAsync(abbruch);
+        var bisher = letzte?.Dateien.ToDictionary(d => (letzte.Quellen[d.Quelle], d.Pfad)) ?? [];
+
+        long gesamt = gefunden.Sum(g => g.Info.Length), bytes = 0, neueBytes = 0, unveraendert = 0, schatten = 0;
+        var fertig = 0;
+        var takt = Stopwatch.StartNew();
+        var puffer = new byte[BlockGroesse];
+
+        foreach (var (quelle, info, pfad) in gefunden)
+        {
+            abbruch.ThrowIfCancellationRequested();
+            if (fertig == 0 || takt.ElapsedMilliseconds > 200)
+            {
+                fortschritt?.Report(new KernFortschritt(Phase.Dateien, fertig, gefunden.Count, bytes, gesamt, info.FullName));
+                takt.Restart();
+            }
+            fertig++;
+            var eintrag = new DateiEintrag { Quelle = quelle, Pfad = pfad, Groesse = info.Length, Geaendert = info.LastWriteTimeUtc.Ticks };
+
+            if (bisher.TryGetValue((version.Quellen[quelle], pfad), out var alt) && alt.Groesse == eintrag.Groesse
+                && alt.Geaendert == eintrag.Geaendert && alt.Bloecke.All(Vorhanden))
+            {
+                eintrag.Bloecke.AddRange(alt.Bloecke);
+                version.Dateien.Add(eintrag);
+                unveraendert++;
+                bytes += eintrag.Groesse;
+                continue;
+            }
+
+            try
+            {
+                Stream? strom;
+                try { strom = new FileStream(info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16, FileOptions.Asynchronous); }
+                catch (IOException ausnahme) when (IstGesperrt(ausnahme))
+                {
+                    strom = optionen.GesperrteOeffnen is null ? null : await optionen.GesperrteOeffnen(info.FullName, abbruch);
+                    if (strom is null) throw;
+                    schatten++;
+                }
+
+                await using (strom)
+                {
+                    long gelesen = 0;
+                    int n;
+                    while ((n = await strom.ReadAtLeastAsync(puffer, puffer.Length, false, abbruch)) > 0)
+                    {
+                        var block = puffer.AsSpan(0, n);
+                        var kennung = _schluessel.BlockKennung(block);
+                        if (!Vorhanden(kennung))
+                        {
+                            await BlockAblegenAsync(kennung, Verschluesselung.Einpacken(_schluessel.Daten, block), abbruch);
+                            neueBytes += n;
+                        }
+                        eintrag.Bloecke.Add(kennung);
+                        gelesen += n;
+                    }
+                    eintrag.Groesse = gelesen;
+                }
+                version.Dateien.Add(eintrag);
+                bytes += eintrag.Groesse;
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ausnahme)
+            {
+                warnungen.Add($"{version.OriginalPfad(eintrag)}: {ausnahme.Message}");
+            }
+        }
+
+        await PaketAbschliessenAsync(abbruch);
+        version.Warnungen.AddRange(warnungen);
+        var name = $"{VersionenOrdner}/v-{jetzt:yyyyMMdd'T'HHmmssfff'Z'}.fbv";
+        await MetaSchreibenAsync(name, Formate.Einpacken(_schluessel, version), abbruch);
+        version.Name = name;
+
+        fortschritt?.Report(new KernFortschritt(Phase.Pruefen, fertig, gefunden.Count, bytes, gesamt, ""));
+        var fehler = await VersionPruefenAsync(version, abbruch);
+        if (fehler.Count == 0)
+        {
+            fortschritt?.Report(new KernFortschritt(Phase.Aufraeumen, fertig, gefunden.Count, bytes, gesamt, ""));
+            warnungen.AddRange(await AufraeumenAsync(optionen.Aufbewahrung, abbruch));
+        }
+
+        fortschritt?.Report(new KernFortschritt(Phase.Fertig, fertig, gefunden.Count, gesamt, gesamt, ""));
+        return new BackupBericht(name, version.Dateien.Count, bytes, neueBytes, unveraendert, warnungen, fehler)
+        { AusSchattenkopie = schatten };
+    }
+
+    /// <summary>Höchstens so groß wird ein Block; größere Dateien werden geteilt.</summary>
+    private const int BlockGroesse = 1 << 20;
 
     private static bool IstGesperrt(IOException e)
     {

@@ -14,8 +14,8 @@ public class KeinArchivException : Exception
 
 public class QuelleFehltException : Exception
 {
-    /// <summary>
-    /// Has no setter and no constructor shown that sets it, so it stays null.
-    /// </summary>
+    /// <summary>Der Quellordner, der fehlt.</summary>
     public string Quelle { get; }
+
+    public QuelleFehltException(string quelle) : base($"Der Quellordner {quelle} fehlt.") => Quelle = quelle;
 }

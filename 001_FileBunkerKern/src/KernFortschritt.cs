@@ -1,5 +1,8 @@
 namespace FileBunker.Kern;
 
+/// <summary>Die Phasen, die der Kern meldet.</summary>
+public enum Phase { Vorbereiten, Dateien, Pruefen, Aufraeumen, Zurueckholen, Fertig }
+
 /// Ein einzelnes Fortschrittsereignis (§7.12): Phase, Mengen, Anteil und gerade
 /// behandelte Datei. Der Anteil richtet sich nach den Bytes, ohne Gesamtgröße
 /// nach der Zahl der Dateien.

@@ -8,9 +8,7 @@ namespace FileBunker.Kern;
 /// <summary>Was die Spiegelung bewirkt: Stand herstellen, Zeitstrahl-Papierkorb ziehen.</summary>
 public class SpiegelOptionen
 {
-    /// <summary>
-    /// The enum is not shown; it sets how files missing from the source are handled.
-    /// </summary>
+    /// <summary>Was mit Dateien geschieht, die in der Quelle nicht mehr vorhanden sind.</summary>
     public SpiegelLoeschen Loeschen{get;set;}
     public Ausnahmen Ausnahmen{get;set;}=Ausnahmen.Keine;
     /// <summary>Wie viele Tage Gelöschtes im Papierkorb bleibt.</summary>
@@ -18,6 +16,9 @@ public class SpiegelOptionen
     /// <summary>Für die Tests.</summary>
     public Func<DateTime> Jetzt{get;set;}=()=>DateTime.Now;
 }
+
+/// <summary>In der Quelle Entferntes: in den Papierkorb des Ziels (empfohlen), löschen oder stehen lassen.</summary>
+public enum SpiegelLoeschen { Papierkorb, Loeschen, Nie }
 
 /// <summary>Das Ergebnis einer Spiegelung.</summary>
 public record SpiegelBericht(long Neu, long Geaendert, long Entfernt, long Unveraendert,

@@ -12,10 +12,7 @@ public class ZurueckOptionen
     /// <summary>Ziel außerhalb der ursprünglichen Pfade.</summary>
     public string? ZielOrdner { get; set; }
 
-    /// <summary>
-    /// The enum Vorhandene is not shown, so this only says it governs how files already present at
-    /// the target are handled.
-    /// </summary>
+    /// <summary>Wie mit Dateien verfahren wird, die am Ziel schon liegen.</summary>
     public Vorhandene Vorhandene { get; set; }
 
     /// <summary>
@@ -25,3 +22,6 @@ public class ZurueckOptionen
     public Func<int,string,bool>? Auswahl { get; set; }
     public string? Zusatz { get; set; } = "wiederhergestellt";
 }
+
+/// <summary>Schon vorhandene Dateien: daneben mit Zusatz im Namen, ersetzen oder überspringen.</summary>
+public enum Vorhandene { OptionmitAnhang, Ersetzen, Ueberspringen }
