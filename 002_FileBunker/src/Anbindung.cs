@@ -240,7 +240,7 @@ public static class Anbindung
     // Beim Spiegeln heißt die Dateiphase für den Anwender „Kopieren“, das Aufräumen „Entfernen“.
     private static string SyncPhaseText(Phase phase) => phase switch
     {
-        Phase.Daten => Sprache.T("phase_kopieren"),
+        Phase.Dateien => Sprache.T("phase_kopieren"),
         Phase.Aufraeumen => Sprache.T("phase_entfernen"),
         _ => PhaseText(phase),
     };
@@ -266,8 +266,8 @@ public static class Anbindung
 
     private static string PhaseText(Phase phase) => phase switch
     {
-        Phase.Daten => Sprache.T("phase_dateien"),
-        Phase.Pruefsummen => Sprache.T("phase_pruefen"),
+        Phase.Dateien => Sprache.T("phase_dateien"),
+        Phase.Pruefen => Sprache.T("phase_pruefen"),
         Phase.Aufraeumen => Sprache.T("phase_aufraeumen"),
         Phase.Fertig => Sprache.T("phase_fertig"),
         _ => Sprache.T("phase_vorbereiten"),

@@ -5,6 +5,7 @@ using Avalonia.Controls.Shapes;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace FileBunker
 {

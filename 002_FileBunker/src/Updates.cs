@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace FileBunker;
 
@@ -63,4 +64,11 @@ public static class Updates
         client.DefaultRequestHeaders.UserAgent.ParseAdd("FileBunker/" + AppInfo.Version);
         return await client.GetStringAsync(Adresse, abbruch);
     }
+}
+
+/// <summary>Der Inhalt der <c>version.json</c>: die neueste Version und wo sie liegt.</summary>
+public class VersionInfo
+{
+    [JsonPropertyName("version")] public string Version { get; set; } = "";
+    [JsonPropertyName("url")] public string Url { get; set; } = "";
 }

@@ -29,5 +29,5 @@ public class VerlaufZeile(VerlaufEintrag e)
         Eintrag.Art == VerlaufArt.Wiederherstellung && Eintrag.Status == JobStatus.Ok;
     public bool IstOk => Eintrag.Art != VerlaufArt.Wiederherstellung && Eintrag.Status == JobStatus.Ok;
     public bool IstWarnung => Eintrag.Status == JobStatus.Warnung;
-    public bool IstFehler => Eintrag.Status is JobStatus.Fehler or JobStatus.Abbruch;
+    public bool IstFehler => Eintrag.Status is JobStatus.Fehler or JobStatus.Abgebrochen;
 }

@@ -619,7 +619,7 @@ public partial class WiederherstellenFenster : Window
             eintrag.Dateien = bericht.Dateien;
             eintrag.Bytes = bericht.Bytes;
             eintrag.Warnungen = bericht.Fehler.Count;
-            eintrag.Status = bericht.Fehler.Count == 0 ? JobStatus.Fertig : JobStatus.Warnung;
+            eintrag.Status = bericht.Fehler.Count == 0 ? JobStatus.Ok : JobStatus.Warnung;
             eintrag.Meldung = bericht.Fehler.Count == 0
                 ? Sprache.T("verlauf_wh_ok", bericht.Dateien)
                 : Sprache.T("verlauf_wh_fehler", bericht.Dateien, bericht.Fehler.Count);

@@ -247,6 +247,9 @@ public static class Einrichtung
 	/// <summary>Nur unter Windows und nicht in der Store-Version.</summary>
 	public static bool Moeglich => TestStatus is not null || (OperatingSystem.IsWindows() && !StoreVersion.Aktiv);
 
+	/// <summary>Ob der Dienst eingerichtet ist.</summary>
+	public static bool IstEingerichtet => TestStatus is not null ? TestStatus() : OperatingSystem.IsWindows() && DienstStatus() is not null;
+
 	/// <summary>Status des Dienstes, oder null, wenn er nicht eingerichtet ist.</summary>
 	[System.Runtime.Versioning.SupportedOSPlatform("windows")]
 	private static ServiceControllerStatus? DienstStatus()
