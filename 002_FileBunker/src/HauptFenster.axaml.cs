@@ -1,7 +1,10 @@
 using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using FileBunker.Jobs;
+using FileBunker.Kern;
 
 namespace FileBunker;
 
@@ -53,6 +56,12 @@ public partial class HauptFenster : Window
         ZuKnopf.Click += (_, _) => Karte.IsVisible = false;
         UpdateKnopf.Click += (_, _) => { if (_update is not null) WebseiteOeffnen(_update.Url); };
         JobListe.SelectionChanged += (_, _) => KnoepfeSetzen();
+        MitJob(BearbeitenKnopf, Bearbeiten);
+        MitJob(WiederherstellenKnopf, Wiederherstellen);
+        MitJob(VerlaufEintrag, VerlaufZeigen);
+        MitJob(PruefenEintrag, Pruefen);
+        MitJob(LoeschenEintrag, Loeschen);
+        MenueEinrichten();
         Closing += (_, e) => Verstecken(e);
 
         Sprache.Geaendert += TexteSetzen;
@@ -71,6 +80,13 @@ public partial class HauptFenster : Window
         LeerText.Text = Sprache.T("keine_jobs_text");
         AbbrechenKnopf.Content = Sprache.T("abbrechen");
         if (_update is not null) UpdateKnopf.Content = Sprache.T("update_knopf", _update.Version);
+        BearbeitenKnopf.Content = Sprache.T("bearbeiten");
+        WiederherstellenKnopf.Content = Sprache.T("wiederherstellen");
+        MehrKnopf.Content = Sprache.T("mehr") + " ▾";
+        VerlaufEintrag.Header = Sprache.T("verlauf_menue");
+        PruefenEintrag.Header = Sprache.T("pruefen_menue");
+        LoeschenEintrag.Header = Sprache.T("loeschen");
+        MenueTexteSetzen();
         ListeAufbauen();
     }
 
@@ -95,6 +111,25 @@ public partial class HauptFenster : Window
         if (job is null) return;
         JetztKnopf.Content = Sprache.T(job.IstSync ? "jetzt_spiegeln" : "jetzt_sichern");
         JetztKnopf.IsEnabled = _laufend is null;
+        // Was den laufenden Job anfasst, wartet, bis er fertig ist.
+        BearbeitenKnopf.IsEnabled = WiederherstellenKnopf.IsEnabled = PruefenEintrag.IsEnabled
+            = LoeschenEintrag.IsEnabled = job != _laufend;
+        WiederherstellenKnopf.IsVisible = PruefenEintrag.IsVisible = !job.IstSync;
+    }
+
+    /// <summary>Ein Knopf oder Menüpunkt, der mit dem gewählten Job arbeitet.</summary>
+    private void MitJob(Button knopf, Func<BackupJob, Task> aktion)
+        => knopf.Click += async (_, _) => { if (Gewaehlt is { } job) await aktion(job); };
+
+    private void MitJob(MenuItem eintrag, Func<BackupJob, Task> aktion)
+        => eintrag.Click += async (_, _) => { if (Gewaehlt is { } job) await aktion(job); };
+
+    private void GrafikGeladen(object? sender, RoutedEventArgs e)
+        => ToolTip.SetTip((Control)sender!, Sprache.T("grafik_klick"));
+
+    private async void GrafikGeklickt(object? sender, TappedEventArgs e)
+    {
+        if ((sender as Control)?.DataContext is JobZeile zeile) await VerlaufZeigen(zeile.Job);
     }
 
     private async Task NeuerJob()
@@ -106,6 +141,132 @@ public partial class HauptFenster : Window
         ListeAufbauen();
         JobListe.SelectedItem = JobListe.Items.OfType<JobZeile>().FirstOrDefault(z => z.Job == job);
         if (assistent.JetztSichern) await Ausfuehren(job, automatisch: false);
+    }
+
+    private async Task Bearbeiten(BackupJob job)
+    {
+        var assistent = new JobAssistent(job);
+        if (await assistent.ShowDialog<BackupJob?>(this) is null) return;
+        _speicher.Sichern();
+        ListeAufbauen();
+        if (assistent.JetztSichern) await Ausfuehren(job, automatisch: false);
+    }
+
+    private async Task Loeschen(BackupJob job)
+    {
+        if (!await FrageFenster.Fragen(this, Sprache.T("loeschen_frage_titel"), Sprache.T("loeschen_frage", job.Name),
+                Sprache.T("ja_loeschen")))
+            return;
+        _speicher.Entfernen(job);
+        ListeAufbauen();
+    }
+
+    private Task Wiederherstellen(BackupJob job)
+    {
+        var fenster = new WiederherstellenFenster(job.Name, job.Ziel,
+            async abbruch => await Anbindung.OeffnenAsync(job, _speicher, anlegen: false, abbruch))
+        {
+            Erledigt = eintrag => { Verlauf.Hinzufuegen(_speicher, job, eintrag); ListeAufbauen(); },
+        };
+        return fenster.ShowDialog(this);
+    }
+
+    private Task VerlaufZeigen(BackupJob job) => new VerlaufFenster(job, Verlauf.Laden(_speicher, job)).ShowDialog(this);
+
+    private Task Pruefen(BackupJob job)
+        => new PruefenFenster(job.Name, job.Ziel, abbruch => Anbindung.OeffnenAsync(job, _speicher, false, abbruch)).ShowDialog(this);
+
+    // ------------------------------------------------------------ Das Menü
+
+    private void MenueEinrichten()
+    {
+        NeuerJobEintrag.Click += async (_, _) => await NeuerJob();
+        BackupOeffnenEintrag.Click += async (_, _) => await BackupOeffnen();
+        MailEintrag.Click += async (_, _) =>
+        {
+            if (await new MailFenster(_einstellungen.Mail).ShowDialog<MailEinstellungen?>(this) is not { } mail) return;
+            _einstellungen.Mail = mail;
+            _einstellungen.Sichern();
+        };
+        ExportEintrag.Click += async (_, _) => await Umziehen(export: true);
+        ImportEintrag.Click += async (_, _) => await Umziehen(export: false);
+        SchattenEintrag.Click += async (_, _) => await new SchattenkopieFenster().ShowDialog(this);
+        UpdatesEintrag.Click += async (_, _) => await UpdatesSuchen();
+        UpdatesAutoEintrag.Click += (_, _) =>
+        {
+            _einstellungen.UpdatesPruefen = !_einstellungen.UpdatesPruefen;
+            _einstellungen.Sichern();
+            MenueTexteSetzen();
+        };
+        AutostartEintrag.Click += (_, _) => { Autostart.Setzen(!Autostart.IstAn); MenueTexteSetzen(); };
+        DesignEintrag.Click += (_, _) =>
+        {
+            _einstellungen.Design = Farben.IstDunkel ? "hell" : "dunkel";
+            _einstellungen.Sichern();
+            Farben.Anwenden(_einstellungen.Design);
+            MenueTexteSetzen();
+        };
+        DeutschEintrag.Click += (_, _) => SpracheWaehlen("de");
+        EnglischEintrag.Click += (_, _) => SpracheWaehlen("en");
+        UnterstuetzenEintrag.Click += (_, _) => WebseiteOeffnen(AppInfo.UnterstuetzenUrl);
+        UeberEintrag.Click += async (_, _) => await new UeberFenster().ShowDialog(this);
+        BeendenEintrag.Click += async (_, _) => await Beenden();
+    }
+
+    private void MenueTexteSetzen()
+    {
+        NeuerJobEintrag.Header = Sprache.T("neuer_job");
+        BackupOeffnenEintrag.Header = Sprache.T("backup_oeffnen_menue");
+        MailEintrag.Header = Sprache.T("menue_mail");
+        ExportEintrag.Header = Sprache.T("menue_export");
+        ImportEintrag.Header = Sprache.T("menue_import");
+        SchattenEintrag.Header = Sprache.T("menue_schatten");
+        UpdatesEintrag.Header = Sprache.T("menue_updates");
+        UpdatesAutoEintrag.Header = Sprache.T("menue_updates_auto");
+        UpdatesAutoEintrag.IsChecked = _einstellungen.UpdatesPruefen;
+        AutostartEintrag.Header = Sprache.T("menue_autostart");
+        AutostartEintrag.IsVisible = Autostart.Moeglich;
+        AutostartEintrag.IsChecked = Autostart.IstAn;
+        DesignEintrag.Header = Sprache.T(Farben.IstDunkel ? "design_hell" : "design_dunkel");
+        SpracheEintrag.Header = Sprache.T("sprache_menue");
+        UnterstuetzenEintrag.Header = Sprache.T("unterstuetzen_menue");
+        UeberEintrag.Header = Sprache.T("ueber_menue");
+        BeendenEintrag.Header = Sprache.T("menue_beenden");
+    }
+
+    private void SpracheWaehlen(string sprache)
+    {
+        _einstellungen.Sprache = sprache;
+        _einstellungen.Sichern();
+        Sprache.Setzen(sprache);
+    }
+
+    /// <summary>Ein Backup ohne Job hier öffnen und daraus wiederherstellen (ohne Verlauf).</summary>
+    private async Task BackupOeffnen()
+    {
+        if (await new ArchivOeffnenFenster().ShowDialog<Archiv?>(this) is not { } archiv) return;
+        var ordner = archiv.Ziel.Beschreibung;
+        var name = Path.GetFileName(Path.TrimEndingDirectorySeparator(ordner));
+        await new WiederherstellenFenster(name, ordner, _ => Task.FromResult<Archiv?>(archiv)).ShowDialog(this);
+    }
+
+    private async Task UpdatesSuchen()
+    {
+        try
+        {
+            if (await Updates.PruefenAsync() is { } info)
+            {
+                UpdateZeigen(info);
+                if (await FrageFenster.Fragen(this, AppInfo.Name, Sprache.T("update_neu", info.Version, AppInfo.Version),
+                        Sprache.T("update_herunterladen")))
+                    WebseiteOeffnen(info.Url);
+            }
+            else await FrageFenster.Hinweisen(this, AppInfo.Name, Sprache.T("update_aktuell", AppInfo.Version));
+        }
+        catch (Exception e)
+        {
+            await FrageFenster.Hinweisen(this, AppInfo.Name, Sprache.T("update_fehler", e.Message));
+        }
     }
 
     // ------------------------------------------------------------ Läufe
@@ -341,12 +502,26 @@ public partial class HauptFenster : Window
         else if (wahl == WillkommenWahl.EinstellungenLaden) await Umziehen(export: false);
     }
 
-    /// <summary>Einstellungen und Jobs exportieren oder übernehmen.</summary>
+    /// <summary>Einstellungen und Jobs exportieren oder übernehmen — nicht während eines Laufs.</summary>
     private async Task Umziehen(bool export)
     {
+        var titel = Sprache.T(export ? "umzug_export_titel" : "umzug_import_titel");
+        if (_laufend is not null)
+        {
+            await FrageFenster.Hinweisen(this, titel, Sprache.T("umzug_laeuft"));
+            return;
+        }
         var fenster = new UmzugFenster(export, _speicher, _einstellungen);
-        if (!await fenster.ShowDialog<bool>(this) || export) return;
-        ListeAufbauen();
+        if (!await fenster.ShowDialog<bool>(this)) return;
+        if (!export)
+        {
+            // Design und Sprache folgen den geladenen Einstellungen.
+            Farben.Anwenden(_einstellungen.Design);
+            Sprache.Setzen(_einstellungen.Sprache ?? Sprache.WindowsSprache());
+            ListeAufbauen();
+        }
+        await FrageFenster.Hinweisen(this, titel,
+            export ? Sprache.T("umzug_export_ok", "") : Sprache.T("umzug_import_ok", fenster.Uebernommen));
     }
 
     /// <summary>Öffnet eine Seite im Browser; klappt das nicht, geschieht nichts.</summary>
