@@ -309,6 +309,10 @@ public partial class HauptFenster : Window
         job.LetzterStatus = ergebnis.Status;
         job.LetzteMeldung = ergebnis.Meldung;
         _speicher.Sichern();
+        var details = ergebnis.Fehler.Concat(ergebnis.Warnungen).Take(50).ToList();
+        if (automatisch && ergebnis.Status is JobStatus.Fehler or JobStatus.Warnung
+            && await ProblemMelden(job, ergebnis, start) is { } mailFehler)
+            details.Add(mailFehler);
         Verlauf.Hinzufuegen(_speicher, job, new VerlaufEintrag
         {
             Art = job.IstSync ? VerlaufArt.Sync : VerlaufArt.Backup,
@@ -321,7 +325,7 @@ public partial class HauptFenster : Window
             Status = ergebnis.Status,
             Meldung = ergebnis.Meldung,
             Warnungen = ergebnis.Warnungen.Count,
-            Details = ergebnis.Fehler.Concat(ergebnis.Warnungen).Take(50).ToList(),
+            Details = details,
         });
 
         _problem = ergebnis.Status is JobStatus.Warnung or JobStatus.Fehler ? job.Name : null;
@@ -329,6 +333,23 @@ public partial class HauptFenster : Window
         KarteErgebnis(job, ergebnis);
         ListeAufbauen();
         ZustandMelden();
+    }
+
+    /// <summary>
+    /// Nach einem automatischen Lauf mit Problemen: die Meldung unten rechts und, wenn eingerichtet,
+    /// eine E-Mail. Gibt zurück, warum die E-Mail nicht ging, sonst null.
+    /// </summary>
+    private async Task<string?> ProblemMelden(BackupJob job, BackupErgebnis ergebnis, DateTime start)
+    {
+        var fehler = ergebnis.Status == JobStatus.Fehler;
+        MeldungsFenster.Zeigen(Sprache.T(fehler ? "meldung_fehler_titel" : "meldung_warnung_titel", job.Name),
+            ergebnis.Meldung, fehler, Zeigen);
+        var mail = _einstellungen.Mail;
+        if (!mail.Aktiv || !mail.Vollstaendig || !(fehler || mail.AuchWarnungen)) return null;
+        var (betreff, text) = Mail.Fehlerbericht(job, ergebnis, start);
+        try { await Mail.SendenAsync(mail, betreff, text); }
+        catch (Exception e) { return Sprache.T("mail_nicht_gesendet", e.Message); }
+        return null;
     }
 
     private void FortschrittZeigen(BackupJob job, Fortschritt f)
