@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -99,6 +100,31 @@ public class HauptFensterTests : Programm
         Assert.Equal("Hallo", File.ReadAllText(Path.Combine(Wurzel, "b", "brief.txt")));
         Assert.Equal(Sprache.T("karte_ok_sync", "Spiegel"), Element<TextBlock>(fenster, "KarteTitel").Text);
         Assert.Equal(VerlaufArt.Sync, Verlauf.Laden(new JobSpeicher(), JobsGespeichert()[1])[0].Art);
+    }
+
+    [AvaloniaFact]
+    public async Task Infobereich_oeffnet_zeigt_den_Zustand_und_beendet()
+    {
+        JobsSchreiben(Job("Dokumente"));
+        var fenster = Fenster();
+        fenster.Hide();
+        var infobereich = new Infobereich(Application.Current!, fenster);
+        var symbol = TrayIcon.GetIcons(Application.Current!)!.Last();
+        Assert.Equal(Sprache.T("tray_bereit"), symbol.ToolTipText);
+        var menue = symbol.Menu!.Items.OfType<NativeMenuItem>().ToList();
+        Assert.Equal(Sprache.T("tray_oeffnen"), menue[0].Header);
+        ((INativeMenuItemExporterEventsImplBridge)menue[0]).RaiseClicked();
+        Assert.True(fenster.IsVisible);
+
+        var beendet = false;
+        fenster.BeendenAktion = () => { beendet = true; infobereich.Entfernen(); };
+        File.WriteAllText(Path.Combine(Quelle, "brief.txt"), "neu");
+        Klick(fenster, "JetztKnopf");
+        Assert.Equal(Sprache.T("tray_laeuft", "Dokumente"), symbol.ToolTipText);
+        await LaufFertig(fenster);
+        ((INativeMenuItemExporterEventsImplBridge)menue[^1]).RaiseClicked();
+        await Warten(() => beendet);
+        Assert.False(symbol.IsVisible);
     }
 
     [AvaloniaFact]

@@ -1,5 +1,8 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using FileBunker.Jobs;
@@ -65,6 +68,20 @@ public class MenueTests : Programm
         var eintrag = Verlauf.Laden(new JobSpeicher(), JobsGespeichert()[0])[0];
         Assert.Equal((VerlaufArt.Wiederherstellung, JobStatus.Ok), (eintrag.Art, eintrag.Status));
         Assert.Equal(2, Zeile(fenster, "Dokumente").Verlauf.Count);
+    }
+
+    [AvaloniaFact]
+    public async Task Klick_auf_die_kleine_Grafik_zeigt_den_Verlauf()
+    {
+        var fenster = await Gesichert();
+        await Warten(() => fenster.GetVisualDescendants().OfType<VerlaufGrafik>().Any(g => g.IsEffectivelyVisible));
+        var rahmen = (Control)fenster.GetVisualDescendants().OfType<VerlaufGrafik>().First().GetVisualParent()!;
+        Assert.Equal(Sprache.T("grafik_klick"), ToolTip.GetTip(rahmen));
+        var punkt = rahmen.TranslatePoint(new Point(10, 10), fenster)!.Value;
+        fenster.MouseDown(punkt, MouseButton.Left);
+        fenster.MouseUp(punkt, MouseButton.Left);
+        var verlauf = await Dialog<VerlaufFenster>(fenster);
+        Assert.Equal(Sprache.T("verlauf_fenster_titel", "Dokumente"), verlauf.Title);
     }
 
     [AvaloniaFact]
@@ -185,6 +202,19 @@ public class MenueTests : Programm
         Eintrag(fenster, "UpdatesAutoEintrag");
         Assert.True(Einstellungen.Laden().UpdatesPruefen);
         Assert.True(Element<MenuItem>(fenster, "UpdatesAutoEintrag").IsChecked);
+    }
+
+    [AvaloniaFact]
+    public async Task Planer_prueft_taeglich_auf_Updates()
+    {
+        new Einstellungen { WillkommenGezeigt = true, UpdatesPruefen = true }.Sichern();
+        Updates.Laden = _ => Task.FromResult("""{"version":"99.1.0"}""");
+        var fenster = Fenster();
+        fenster.PlanerStarten();
+        await Warten(() => Element<Button>(fenster, "UpdateKnopf").IsVisible);
+        Assert.Equal(Sprache.T("update_knopf", "99.1.0"), Element<Button>(fenster, "UpdateKnopf").Content);
+        Assert.NotNull(Einstellungen.Laden().LetzteUpdatePruefung);
+        await fenster.Beenden();
     }
 
     [AvaloniaFact]
