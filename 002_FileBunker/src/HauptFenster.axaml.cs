@@ -359,9 +359,8 @@ public partial class HauptFenster : Window
         KarteText.Text = Sprache.T("laeuft_details", f.Phase, f.Dateien, Anbindung.Groesse(f.Bytes));
         KarteBalken.Value = f.Prozent;
         // Die Liste folgt nur dem Wechsel der Phase, nicht jeder einzelnen Datei.
-        var text = Sprache.T("laeuft", f.Phase, $"{f.Prozent:P0}");
         if (_laufText?.StartsWith(f.Phase) == true) return;
-        _laufText = text;
+        _laufText = Sprache.T("laeuft", f.Phase, $"{f.Prozent:P0}");
         ListeAufbauen();
     }
 

@@ -74,9 +74,11 @@ public class MenueTests : Programm
     public async Task Klick_auf_die_kleine_Grafik_zeigt_den_Verlauf()
     {
         var fenster = await Gesichert();
-        await Warten(() => fenster.GetVisualDescendants().OfType<VerlaufGrafik>().Any(g => g.IsEffectivelyVisible));
-        var rahmen = (Control)fenster.GetVisualDescendants().OfType<VerlaufGrafik>().First().GetVisualParent()!;
-        Assert.Equal(Sprache.T("grafik_klick"), ToolTip.GetTip(rahmen));
+        Control Rahmen() => (Control)fenster.GetVisualDescendants().OfType<VerlaufGrafik>().First().GetVisualParent()!;
+        // Der Hinweis kommt, sobald die Zeile geladen ist.
+        await Warten(() => fenster.GetVisualDescendants().OfType<VerlaufGrafik>().Any(g => g.IsEffectivelyVisible)
+                           && Equals(ToolTip.GetTip(Rahmen()), Sprache.T("grafik_klick")));
+        var rahmen = Rahmen();
         var punkt = rahmen.TranslatePoint(new Point(10, 10), fenster)!.Value;
         fenster.MouseDown(punkt, MouseButton.Left);
         fenster.MouseUp(punkt, MouseButton.Left);
