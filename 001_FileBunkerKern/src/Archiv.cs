@@ -269,7 +269,9 @@ public sealed partial class Archiv
 
         // Die letzte Version je Quellordner und Pfad: was gleich groß und gleich alt ist, wird nicht gelesen.
         var letzte = await LetzteVersionAsync(abbruch);
-        var bisher = letzte?.Dateien.ToDictionary(d => (letzte.Quellen[d.Quelle], d.Pfad)) ?? [];
+        // Steht derselbe Ordner zweimal in den Quellen, zählt sein erster Eintrag.
+        var bisher = letzte?.Dateien.DistinctBy(d => (letzte.Quellen[d.Quelle], d.Pfad))
+                                    .ToDictionary(d => (letzte.Quellen[d.Quelle], d.Pfad)) ?? [];
 
         long gesamt = gefunden.Sum(g => g.Info.Length), bytes = 0, neueBytes = 0, unveraendert = 0, schatten = 0;
         var fertig = 0;
