@@ -1,9 +1,11 @@
 #!/usr/bin/env python3
-"""Stand-in for the mail provider's SMTP server (Gmail, GMX, ... cannot be reached here).
+"""Stand-in for the SMTP server that FileBunker sends its e-mails through (none can be reached here).
 
 A small SMTP receiver on 127.0.0.1 without TLS (FileBunker's security setting "Keine"): it offers
 AUTH PLAIN and LOGIN, accepts only the user and password given at start, and writes every message
-it receives as a .eml file into the given folder. Standard library only.
+it receives as a .eml file into the given folder. It answers only the commands FileBunker's mail
+client sends: EHLO, AUTH PLAIN with the credentials on the line, AUTH LOGIN, MAIL, RCPT, DATA,
+RSET and QUIT. Standard library only.
 
     python3 stubs/smtp_empfaenger.py --port 2525 --benutzer ich@example.org --passwort geheim --ordner /tmp/post
 """
@@ -31,20 +33,12 @@ class Sitzung(socketserver.StreamRequestHandler):
 
     def auth(self, teile):
         art = teile[1].upper() if len(teile) > 1 else ""
-        if art == "PLAIN":
-            if len(teile) > 2:
-                daten = teile[2]
-            else:
-                self.antworten("334 ")
-                daten = self.lesen()
-            _, benutzer, passwort = base64.b64decode(daten).decode().split("\0")
+        if art == "PLAIN" and len(teile) > 2:
+            _, benutzer, passwort = base64.b64decode(teile[2]).decode().split("\0")
             self.anmelden(benutzer, passwort)
         elif art == "LOGIN":
-            if len(teile) > 2:
-                benutzer = base64.b64decode(teile[2]).decode()
-            else:
-                self.antworten("334 " + base64.b64encode(b"Username:").decode())
-                benutzer = base64.b64decode(self.lesen()).decode()
+            self.antworten("334 " + base64.b64encode(b"Username:").decode())
+            benutzer = base64.b64decode(self.lesen()).decode()
             self.antworten("334 " + base64.b64encode(b"Password:").decode())
             self.anmelden(benutzer, base64.b64decode(self.lesen()).decode())
         else:
@@ -77,8 +71,6 @@ class Sitzung(socketserver.StreamRequestHandler):
                 if befehl == "EHLO":
                     self.antworten("250-127.0.0.1")
                     self.antworten("250 AUTH PLAIN LOGIN")
-                elif befehl == "HELO":
-                    self.antworten("250 127.0.0.1")
                 elif befehl == "AUTH":
                     self.auth(teile)
                 elif befehl == "MAIL":
@@ -101,8 +93,6 @@ class Sitzung(socketserver.StreamRequestHandler):
                     absender, empfaenger = None, []
                 elif befehl == "RSET":
                     absender, empfaenger = None, []
-                    self.antworten("250 2.0.0 OK")
-                elif befehl == "NOOP":
                     self.antworten("250 2.0.0 OK")
                 elif befehl == "QUIT":
                     self.antworten("221 2.0.0 Tschuess")

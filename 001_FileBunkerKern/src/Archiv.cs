@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using System.Security;
 using System.Security.Cryptography;
@@ -299,6 +300,7 @@ public sealed partial class Archiv
                 continue;
             }
 
+            var ablegen = false;
             try
             {
                 Stream? strom;
@@ -320,7 +322,9 @@ public sealed partial class Archiv
                         var kennung = _schluessel.BlockKennung(block);
                         if (!Vorhanden(kennung))
                         {
+                            ablegen = true;
                             await BlockAblegenAsync(kennung, Verschluesselung.Einpacken(_schluessel.Daten, block), abbruch);
+                            ablegen = false;
                             neueBytes += n;
                         }
                         eintrag.Bloecke.Add(kennung);
@@ -332,7 +336,8 @@ public sealed partial class Archiv
                 bytes += eintrag.Groesse;
             }
             catch (OperationCanceledException) { throw; }
-            catch (Exception ausnahme)
+            // Nur Öffnen und Lesen der Quelldatei ist eine Warnung; scheitert das Schreiben ins Ziel, endet der Lauf.
+            catch (Exception ausnahme) when (!ablegen)
             {
                 warnungen.Add($"{version.OriginalPfad(eintrag)}: {ausnahme.Message}");
             }
@@ -340,7 +345,7 @@ public sealed partial class Archiv
 
         await PaketAbschliessenAsync(abbruch);
         version.Warnungen.AddRange(warnungen);
-        var name = $"{VersionenOrdner}/v-{jetzt:yyyyMMdd'T'HHmmssfff'Z'}.fbv";
+        var name = $"{VersionenOrdner}/v-{jetzt.ToString("yyyyMMdd'T'HHmmssfff'Z'", CultureInfo.InvariantCulture)}.fbv";
         await MetaSchreibenAsync(name, Formate.Einpacken(_schluessel, version), abbruch);
         version.Name = name;
 

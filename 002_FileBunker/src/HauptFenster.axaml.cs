@@ -88,6 +88,7 @@ public partial class HauptFenster : Window
         LoeschenEintrag.Header = Sprache.T("loeschen");
         MenueTexteSetzen();
         ListeAufbauen();
+        ZustandMelden();
     }
 
     /// <summary>Baut die Liste neu auf; der gewählte Job bleibt gewählt.</summary>
@@ -305,10 +306,18 @@ public partial class HauptFenster : Window
             _abbruch = null;
         }
 
+        var sekunden = uhr.Elapsed.TotalSeconds;
         job.LetzteSicherung = DateTime.UtcNow;
         job.LetzterStatus = ergebnis.Status;
         job.LetzteMeldung = ergebnis.Meldung;
         _speicher.Sichern();
+        _problem = ergebnis.Status is JobStatus.Warnung or JobStatus.Fehler ? job.Name : null;
+        Title = Sprache.T(ergebnis.Status == JobStatus.Ok ? "fertig_ok" : "fertig_problem", job.Name, ergebnis.Meldung);
+        KarteErgebnis(job, ergebnis);
+        ListeAufbauen();
+        ZustandMelden();
+
+        // Meldung und E-Mail erst, wenn das Ergebnis zu sehen ist; ein Versandfehler kommt in den Verlauf.
         var details = ergebnis.Fehler.Concat(ergebnis.Warnungen).Take(50).ToList();
         if (automatisch && ergebnis.Status is JobStatus.Fehler or JobStatus.Warnung
             && await ProblemMelden(job, ergebnis, start) is { } mailFehler)
@@ -317,7 +326,7 @@ public partial class HauptFenster : Window
         {
             Art = job.IstSync ? VerlaufArt.Sync : VerlaufArt.Backup,
             Start = start,
-            Sekunden = uhr.Elapsed.TotalSeconds,
+            Sekunden = sekunden,
             Automatisch = automatisch,
             Dateien = ergebnis.Dateien,
             Bytes = ergebnis.Bytes,
@@ -327,12 +336,7 @@ public partial class HauptFenster : Window
             Warnungen = ergebnis.Warnungen.Count,
             Details = details,
         });
-
-        _problem = ergebnis.Status is JobStatus.Warnung or JobStatus.Fehler ? job.Name : null;
-        Title = Sprache.T(ergebnis.Status == JobStatus.Ok ? "fertig_ok" : "fertig_problem", job.Name, ergebnis.Meldung);
-        KarteErgebnis(job, ergebnis);
         ListeAufbauen();
-        ZustandMelden();
     }
 
     /// <summary>
@@ -358,9 +362,10 @@ public partial class HauptFenster : Window
         if (_laufend != job) return;
         KarteText.Text = Sprache.T("laeuft_details", f.Phase, f.Dateien, Anbindung.Groesse(f.Bytes));
         KarteBalken.Value = f.Prozent;
-        // Die Liste folgt nur dem Wechsel der Phase, nicht jeder einzelnen Datei.
-        if (_laufText?.StartsWith(f.Phase) == true) return;
-        _laufText = Sprache.T("laeuft", f.Phase, $"{f.Prozent:P0}");
+        // Die Liste folgt nur einem neuen Text (Phase oder ganzes Prozent), nicht jeder einzelnen Datei.
+        var text = Sprache.T("laeuft", f.Phase, $"{f.Prozent:P0}");
+        if (text == _laufText) return;
+        _laufText = text;
         ListeAufbauen();
     }
 

@@ -84,11 +84,12 @@ public partial class MeldungsFenster : Window
         _zeit.Tick += (_, _) => Close();
         Opened += (_, _) =>
         {
-            // Positioning waits for Opened because Bounds holds the size only after SizeToContent
-            // has measured the window.
+            // Bounds may still hold the size from before SizeToContent here (on X11 it does), so the
+            // window is placed again once its size is known.
             UntenRechts();
             _zeit.Start();    // schließt danach von selbst
         };
+        SizeChanged += (_, _) => UntenRechts();
         Closed += (_, _) =>
         {
             _zeit.Stop();

@@ -156,7 +156,7 @@ public static class Umzug
         }
         catch (AuthenticationTagMismatchException)
         { throw new UmzugFehler(Sprache.T("umzug_fehler_passwort")); }
-        catch (Exception ex) when (ex is FormatException or ArgumentException or JsonException)
+        catch (Exception ex) when (ex is FormatException or ArgumentException or JsonException or OverflowException)
         { throw new UmzugFehler(Sprache.T("umzug_fehler_datei")); }
     }
 

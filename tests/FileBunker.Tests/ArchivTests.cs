@@ -109,6 +109,59 @@ public class ArchivTests : IDisposable
         await Assert.ThrowsAsync<KeinArchivException>(() => Archiv.OeffnenAsync(new LokalesZiel(Ordner("leer")), "geheim"));
     }
 
+    /// <summary>Ein Ziel, auf dem das erste Paket keinen Platz mehr findet; danach ist wieder Platz.</summary>
+    private sealed class VollesZiel(IZiel innen) : IZiel
+    {
+        private bool _voll = true;
+        public string Beschreibung => innen.Beschreibung;
+        public Task<bool> ExistiertAsync(string name, CancellationToken abbruch) => innen.ExistiertAsync(name, abbruch);
+        public Task<byte[]> LesenAsync(string name, CancellationToken abbruch) => innen.LesenAsync(name, abbruch);
+        public Task<byte[]> LesenTeilAsync(string name, long position, int laenge, CancellationToken abbruch)
+            => innen.LesenTeilAsync(name, position, laenge, abbruch);
+        public Task SchreibenAsync(string name, byte[] daten, CancellationToken abbruch)
+        {
+            if (!name.EndsWith(".fbp") || !_voll) return innen.SchreibenAsync(name, daten, abbruch);
+            _voll = false;
+            throw new IOException("Kein Platz mehr auf dem Ziel");
+        }
+        public Task LoeschenAsync(string name, CancellationToken abbruch) => innen.LoeschenAsync(name, abbruch);
+        public Task<IReadOnlyList<ZielEintrag>> AuflistenAsync(string ordner, CancellationToken abbruch) => innen.AuflistenAsync(ordner, abbruch);
+    }
+
+    [Fact]
+    public async Task Schreibfehler_im_Ziel_beendet_den_Lauf_ohne_Version()
+    {
+        var a = Ordner("a");
+        Schreiben(Path.Combine(a, "d1.bin"), "erster");
+        Schreiben(Path.Combine(a, "d2.bin"), "zweiter");
+        var archiv = await Archiv.OeffnenAsync(new VollesZiel(new LokalesZiel(Path.Combine(_wurzel, "ziel"))), "geheim", null, true);
+        // Schon der erste Block füllt ein Paket, es wird also mitten im Lauf geschrieben.
+        archiv.PaketGroesse = 1;
+        await Assert.ThrowsAsync<IOException>(() => archiv.SichernAsync([a], new SicherungsOptionen(), null));
+        Assert.Empty(await archiv.VersionenAsync());
+    }
+
+    [Fact]
+    public async Task Fehlendes_Paket_der_neuen_Version_ist_Fehler_und_raeumt_nicht_auf()
+    {
+        var a = Ordner("a");
+        Schreiben(Path.Combine(a, "bleibt.txt"), "bleibt");
+        var archiv = await Oeffnen();
+        var regel = new SicherungsOptionen { Aufbewahrung = Aufbewahrung.NachAnzahl(1) };
+        await archiv.SichernAsync([a], regel, null);
+
+        var pakete = Directory.GetFiles(Path.Combine(_wurzel, "ziel", "daten"), "*.fbp");
+        File.WriteAllBytes(pakete[0], File.ReadAllBytes(pakete[0])[..10]);
+        var unvollstaendig = await archiv.SichernAsync([a], regel, null);
+        Assert.Equal(1, unvollstaendig.Unveraendert);
+        Assert.Contains(unvollstaendig.Fehler, f => f.StartsWith("Paket unvollständig"));
+
+        File.Delete(pakete[0]);
+        var fehlt = await archiv.SichernAsync([a], regel, null);
+        Assert.Contains(fehlt.Fehler, f => f.StartsWith("Paket fehlt"));
+        Assert.Equal(3, (await archiv.VersionenAsync()).Count);
+    }
+
     [Fact]
     public async Task Pruefen_findet_beschaedigtes_Paket()
     {

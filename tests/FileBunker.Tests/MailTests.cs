@@ -55,7 +55,7 @@ public class MailTests : Programm
         ? Directory.GetFiles(_post, "*.eml").Select(d => MimeMessage.Load(d)).ToList() : [];
 
     /// <summary>Ein fälliger Job, den der Planer von selbst startet; gibt seinen Verlaufseintrag zurück.</summary>
-    private async Task<VerlaufEintrag> AutomatischerLauf(BackupJob job, MailEinstellungen mail)
+    private async Task<VerlaufEintrag> AutomatischerLauf(BackupJob job, MailEinstellungen mail, Action? ergebnisZuSehen = null)
     {
         job.Zeitplan = new Zeitplan { Aktiv = true, Minute = 0 };
         JobsSchreiben(job);
@@ -65,6 +65,8 @@ public class MailTests : Programm
         var vorher = Verlauf.Laden(new JobSpeicher(), job).Count;
         var fenster = Fenster();
         fenster.PlanerStarten();
+        await LaufFertig(fenster);
+        ergebnisZuSehen?.Invoke();
         await Warten(() => Verlauf.Laden(new JobSpeicher(), job).Count == vorher + 1);
         await fenster.Beenden();
         return Verlauf.Laden(new JobSpeicher(), job)[0];
@@ -128,10 +130,14 @@ public class MailTests : Programm
         await AutomatischerLauf(job, Mail(aktiv: false));
         Assert.Empty(Post());
 
-        var frei = FreierPort();
+        // Ein Server, der annimmt und nie antwortet: das Ergebnis steht schon vor dem Versuch zu mailen.
+        var stumm = new TcpListener(IPAddress.Loopback, 0);
+        stumm.Start();
+        var port = ((IPEndPoint)stumm.LocalEndpoint).Port;
         job.LetzteSicherung = null;
-        var eintrag = await AutomatischerLauf(job, Mail(port: frei));
-        Assert.Contains(Sprache.T("mail_nicht_gesendet", Sprache.T("mail_fehler_verbindung", "127.0.0.1", frei)), eintrag.Details);
+        var eintrag = await AutomatischerLauf(job, Mail(port: port), stumm.Stop);
+        Assert.Contains(Sprache.T("mail_nicht_gesendet", Sprache.T("mail_fehler_verbindung", "127.0.0.1", port)), eintrag.Details);
+        Assert.True(eintrag.Sekunden < 5);
     }
 
     [AvaloniaFact]

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -150,6 +151,14 @@ public class MenueTests : Programm
         fenster = Fenster();
         Eintrag(fenster, "ImportEintrag");
         umzug = await Dialog<UmzugFenster>(fenster);
+        // Eine Datei mit weniger Daten als Nonce und Prüfsumme ist kaputt, kein Absturz.
+        var kurz = Path.Combine(Wurzel, "kurz.fbsettings");
+        var huelle = JsonNode.Parse(File.ReadAllText(datei))!;
+        huelle["Daten"] = "AAAA";
+        File.WriteAllText(kurz, huelle.ToJsonString());
+        umzug.Setzen(kurz, "umzugumzug");
+        umzug.Ausfuehren();
+        Assert.Equal(Sprache.T("umzug_fehler_datei"), umzug.Fehler);
         umzug.Setzen(datei, "umzugumzug");
         umzug.Ausfuehren();
         hinweis = await Dialog<FrageFenster>(fenster);
@@ -241,10 +250,13 @@ public class MenueTests : Programm
             var vorher = Sprache.Aktuell;
             Eintrag(fenster, "DeutschEintrag");
             Assert.Equal("Neuer Job …", Element<Button>(fenster, "NeuerJobKnopf").Content);
+            var infobereich = new Infobereich(Application.Current!, fenster);
             Eintrag(fenster, "EnglischEintrag");
             Assert.Equal("New job …", Element<Button>(fenster, "NeuerJobKnopf").Content);
+            Assert.Equal(Sprache.T("tray_bereit"), TrayIcon.GetIcons(Application.Current!)!.Last().ToolTipText);
             Assert.Equal("en", Einstellungen.Laden().Sprache);
             Sprache.Setzen(vorher);
+            infobereich.Entfernen();
         }
         finally { Autostart.TestSpeicher = null; }
     }
