@@ -314,15 +314,10 @@ public partial class HauptFenster : Window
         _problem = ergebnis.Status is JobStatus.Warnung or JobStatus.Fehler ? job.Name : null;
         Title = Sprache.T(ergebnis.Status == JobStatus.Ok ? "fertig_ok" : "fertig_problem", job.Name, ergebnis.Meldung);
         KarteErgebnis(job, ergebnis);
-        ListeAufbauen();
         ZustandMelden();
 
-        // Meldung und E-Mail erst, wenn das Ergebnis zu sehen ist; ein Versandfehler kommt in den Verlauf.
         var details = ergebnis.Fehler.Concat(ergebnis.Warnungen).Take(50).ToList();
-        if (automatisch && ergebnis.Status is JobStatus.Fehler or JobStatus.Warnung
-            && await ProblemMelden(job, ergebnis, start) is { } mailFehler)
-            details.Add(mailFehler);
-        Verlauf.Hinzufuegen(_speicher, job, new VerlaufEintrag
+        var eintrag = new VerlaufEintrag
         {
             Art = job.IstSync ? VerlaufArt.Sync : VerlaufArt.Backup,
             Start = start,
@@ -335,7 +330,14 @@ public partial class HauptFenster : Window
             Meldung = ergebnis.Meldung,
             Warnungen = ergebnis.Warnungen.Count,
             Details = details,
-        });
+        };
+        // Meldung und E-Mail erst, wenn das Ergebnis zu sehen ist; ein Versandfehler kommt in den Verlauf.
+        if (automatisch && ergebnis.Status is JobStatus.Fehler or JobStatus.Warnung)
+        {
+            ListeAufbauen();
+            if (await ProblemMelden(job, ergebnis, start) is { } mailFehler) details.Add(mailFehler);
+        }
+        Verlauf.Hinzufuegen(_speicher, job, eintrag);
         ListeAufbauen();
     }
 
