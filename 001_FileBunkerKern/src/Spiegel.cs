@@ -105,7 +105,13 @@ public static class Spiegel
                     else { Beschreibbar(pfad); File.Move(pfad, ziel2); }
                     papierkorb++;
                 }
-                else if (istOrdner) Directory.Delete(pfad, true);
+                else if (istOrdner)
+                {
+                    // Schreibgeschützte Dateien ließen das rekursive Löschen scheitern.
+                    foreach (var datei in Directory.EnumerateFiles(pfad, "*", SearchOption.AllDirectories))
+                        Beschreibbar(datei);
+                    Directory.Delete(pfad, true);
+                }
                 else { Beschreibbar(pfad); File.Delete(pfad); }
                 entfernt++;
                 return true;

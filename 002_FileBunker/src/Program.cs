@@ -11,13 +11,13 @@ public static class Mail {
     /// </summary>
     public static async Task SendenAsync(MailEinstellungen m, string betreff, string text, CancellationToken abbruch = default) {
         var nachricht = new MimeKit.MimeMessage();
-        // Without a login that is an address, the text of m.An is used as sender, so several
-        // recipients such as "a@x,b@y" end up inside one From address.
-        var von = string.IsNullOrWhiteSpace(m.Benutzer) || !m.Benutzer.Contains('@') ? m.An : m.Benutzer;
-        nachricht.From.Add(new MimeKit.MailboxAddress("FileBunker", von.Trim()));
         // Comma and semicolon both separate recipients; empty entries are dropped, so "a@x; ;b@y"
         // gives two addresses.
-        foreach (var empfaenger in m.An.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        var an = m.An.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // Without a login that is an address, the first recipient is used as sender.
+        var von = string.IsNullOrWhiteSpace(m.Benutzer) || !m.Benutzer.Contains('@') ? an.FirstOrDefault() ?? m.An : m.Benutzer;
+        nachricht.From.Add(new MimeKit.MailboxAddress("FileBunker", von.Trim()));
+        foreach (var empfaenger in an)
             nachricht.To.Add(MimeKit.MailboxAddress.Parse(empfaenger));
         nachricht.Subject = betreff;
         nachricht.Body = new MimeKit.TextPart("plain") { Text = text };
@@ -26,12 +26,12 @@ public static class Mail {
             Timeout = ZeitlimitMs
         };
         try {
-            // Any value other than SslTls and Keine falls back to StartTLS only when offered, so a
-            // server without STARTTLS receives the password and mail unencrypted.
+            // Any value other than SslTls and Keine requires STARTTLS, so a server without it gets
+            // neither the password nor the mail unencrypted.
             var option = m.Sicherheit switch {
                 MailSicherheit.SslTls => MailKit.Security.SecureSocketOptions.SslOnConnect,
                 MailSicherheit.Keine => MailKit.Security.SecureSocketOptions.None,
-                _ => MailKit.Security.SecureSocketOptions.StartTlsWhenAvailable,
+                _ => MailKit.Security.SecureSocketOptions.StartTls,
             };
             await client.ConnectAsync(m.Server.Trim(), m.Port, option, abbruch);
             // Login is skipped when no user is set or the server does not offer authentication

@@ -330,10 +330,11 @@ public partial class WiederherstellenFenster : Window
     /// <summary>Kehrt zum ganzen Baum zurück.</summary>
     private void SucheBeenden()
     {
+        var lief = _suche is { IsCancellationRequested: false };
         _suche?.Cancel();
-        // Returns early when neither the hit list nor a search's empty text is showing, so an
-        // ordinary edit of the search box doesn't reset the status line.
-        if (!TrefferListe.IsVisible && !(LeerText.IsVisible && _version != null)) return;
+        // Returns early when no search was running and neither the hit list nor a search's empty
+        // text is showing, so an ordinary edit of the search box doesn't reset the status line.
+        if (!lief && !TrefferListe.IsVisible && !(LeerText.IsVisible && _version != null)) return;
         TrefferListe.IsVisible = false;
         TrefferListe.ItemsSource = null;
         _treffer = new List<Treffer>();
@@ -383,6 +384,8 @@ public partial class WiederherstellenFenster : Window
         {
             StatusText.Text = Sprache.T("wh_laden");
             var version = await _archiv.VersionLadenAsync(zeile.Eintrag);
+            // Eine inzwischen anders gewählte Version hat Vorrang vor dieser, die spät kommt.
+            if (VersionAuswahl.SelectedItem != zeile) return;
             _version = version;
             _wurzeln = BaumKnoten.Bauen(_version).ToList();
             Baum.ItemsSource = _wurzeln;
@@ -395,6 +398,7 @@ public partial class WiederherstellenFenster : Window
         }
         catch (Exception ex)
         {
+            if (VersionAuswahl.SelectedItem != zeile) return;
             _version = null;
             _wurzeln = new List<BaumKnoten>();
             Baum.ItemsSource = null;
@@ -476,11 +480,12 @@ public partial class WiederherstellenFenster : Window
     public static string? GemeinsamerOrdner(IEnumerable<string> pfade)
     {
         string[]? gemeinsam = null;
+        var verwurzelt = false;
         foreach (var pfad in pfade)
         {
             var teile = (Path.GetDirectoryName(pfad) ?? "")
                 .Split(Path.DirectorySeparatorChar);
-            if (gemeinsam == null) gemeinsam = teile;
+            if (gemeinsam == null) { gemeinsam = teile; verwurzelt = Path.IsPathRooted(pfad); }
             else
             {
                 var i = 0;
@@ -493,10 +498,10 @@ public partial class WiederherstellenFenster : Window
         // open-folder button stays hidden.
         if (gemeinsam == null || gemeinsam.Length == 0) return null;
         var ordner = string.Join(Path.DirectorySeparatorChar, gemeinsam);
-        // An empty join with more than one part comes from a rooted Unix path, where the first
-        // part is empty: { "", "" } means "/".
+        // An empty join from rooted Unix paths, whose first part is empty, means "/": { "", "" }
+        // for a file in the root, { "" } for files under different top-level folders.
         if (ordner.Length == 0)
-            return gemeinsam.Length > 1 ? Path.DirectorySeparatorChar.ToString() : null;
+            return gemeinsam.Length > 1 || verwurzelt ? Path.DirectorySeparatorChar.ToString() : null;
         // A bare drive like "C:" gets its separator back, since "C:" alone would mean the current
         // folder on that drive.
         return ordner.EndsWith(':') ? ordner + Path.DirectorySeparatorChar : ordner;

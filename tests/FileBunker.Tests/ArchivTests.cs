@@ -110,22 +110,15 @@ public class ArchivTests : IDisposable
     }
 
     /// <summary>Ein Ziel, auf dem das erste Paket keinen Platz mehr findet; danach ist wieder Platz.</summary>
-    private sealed class VollesZiel(IZiel innen) : IZiel
+    private sealed class VollesZiel(IZiel innen) : WeiterleitendesZiel(innen)
     {
         private bool _voll = true;
-        public string Beschreibung => innen.Beschreibung;
-        public Task<bool> ExistiertAsync(string name, CancellationToken abbruch) => innen.ExistiertAsync(name, abbruch);
-        public Task<byte[]> LesenAsync(string name, CancellationToken abbruch) => innen.LesenAsync(name, abbruch);
-        public Task<byte[]> LesenTeilAsync(string name, long position, int laenge, CancellationToken abbruch)
-            => innen.LesenTeilAsync(name, position, laenge, abbruch);
-        public Task SchreibenAsync(string name, byte[] daten, CancellationToken abbruch)
+        public override Task SchreibenAsync(string name, byte[] daten, CancellationToken abbruch)
         {
-            if (!name.EndsWith(".fbp") || !_voll) return innen.SchreibenAsync(name, daten, abbruch);
+            if (!name.EndsWith(".fbp") || !_voll) return base.SchreibenAsync(name, daten, abbruch);
             _voll = false;
             throw new IOException("Kein Platz mehr auf dem Ziel");
         }
-        public Task LoeschenAsync(string name, CancellationToken abbruch) => innen.LoeschenAsync(name, abbruch);
-        public Task<IReadOnlyList<ZielEintrag>> AuflistenAsync(string ordner, CancellationToken abbruch) => innen.AuflistenAsync(ordner, abbruch);
     }
 
     [Fact]
@@ -230,4 +223,17 @@ public class ArchivTests : IDisposable
         Assert.Equal(["gut.txt"], version!.Dateien.Select(d => d.Pfad));
         Assert.DoesNotContain(version.Ordner, o => o.Pfad.Contains("build"));
     }
+}
+
+/// <summary>Ein Ziel, das alles an ein anderes weitergibt; Tests ändern daran einzelne Zugriffe.</summary>
+public class WeiterleitendesZiel(IZiel innen) : IZiel
+{
+    public string Beschreibung => innen.Beschreibung;
+    public Task<bool> ExistiertAsync(string name, CancellationToken abbruch) => innen.ExistiertAsync(name, abbruch);
+    public virtual Task<byte[]> LesenAsync(string name, CancellationToken abbruch) => innen.LesenAsync(name, abbruch);
+    public Task<byte[]> LesenTeilAsync(string name, long position, int laenge, CancellationToken abbruch)
+        => innen.LesenTeilAsync(name, position, laenge, abbruch);
+    public virtual Task SchreibenAsync(string name, byte[] daten, CancellationToken abbruch) => innen.SchreibenAsync(name, daten, abbruch);
+    public Task LoeschenAsync(string name, CancellationToken abbruch) => innen.LoeschenAsync(name, abbruch);
+    public Task<IReadOnlyList<ZielEintrag>> AuflistenAsync(string ordner, CancellationToken abbruch) => innen.AuflistenAsync(ordner, abbruch);
 }

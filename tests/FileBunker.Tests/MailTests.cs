@@ -19,14 +19,21 @@ public class MailTests : Programm
     public MailTests()
     {
         _post = Path.Combine(Wurzel, "post");
+        _empfaenger = Empfaenger(_port, Benutzer);
+        MeldungsFenster.Offen?.Close();
+    }
+
+    /// <summary>Startet den SMTP-Empfänger aus stubs/, der nur diesen Benutzer annimmt.</summary>
+    private Process Empfaenger(int port, string benutzer)
+    {
         var stubs = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs)!;
-        _empfaenger = Process.Start(new ProcessStartInfo("python3",
-            [Path.Combine(stubs, "stubs", "smtp_empfaenger.py"), "--port", _port.ToString(),
-             "--benutzer", Benutzer, "--passwort", Passwort, "--ordner", _post])
+        var empfaenger = Process.Start(new ProcessStartInfo("python3",
+            [Path.Combine(stubs, "stubs", "smtp_empfaenger.py"), "--port", port.ToString(),
+             "--benutzer", benutzer, "--passwort", Passwort, "--ordner", _post])
             { RedirectStandardOutput = true })!;
-        Assert.Equal("bereit", _empfaenger.StandardOutput.ReadLine());
-        MeldungsFenster.Offen?.Close();
+        Assert.Equal("bereit", empfaenger.StandardOutput.ReadLine());
+        return empfaenger;
     }
 
     public override void Dispose()
@@ -91,7 +98,27 @@ public class MailTests : Programm
         fenster.Setzen(Benutzer, "127.0.0.1", frei, MailSicherheit.Keine, Benutzer, Passwort);
         await fenster.TestSenden();
         Assert.Equal(Sprache.T("mail_fehler_verbindung", "127.0.0.1", frei), fenster.Ergebnis);
+        // STARTTLS, das der Server nicht anbietet: nichts geht unverschlüsselt hinaus.
+        fenster.Setzen(Benutzer, "127.0.0.1", _port, MailSicherheit.StartTls, Benutzer, Passwort);
+        await fenster.TestSenden();
+        Assert.NotEqual(Sprache.T("mail_test_ok"), fenster.Ergebnis);
         Assert.Single(Post());
+    }
+
+    [AvaloniaFact]
+    public async Task Anmeldename_ohne_Adresse_und_mehrere_Empfaenger()
+    {
+        var port = FreierPort();
+        using var empfaenger = Empfaenger(port, "ich");
+        var fenster = new MailFenster(new MailEinstellungen());
+        fenster.Show();
+        fenster.Setzen("ich@example.org; du@example.org", "127.0.0.1", port, MailSicherheit.Keine, "ich", Passwort);
+        await fenster.TestSenden();
+        empfaenger.Kill();
+        Assert.Equal(Sprache.T("mail_test_ok"), fenster.Ergebnis);
+        var mail = Assert.Single(Post());
+        Assert.Equal("ich@example.org", mail.From.Mailboxes.Single().Address);
+        Assert.Equal(2, mail.To.Count);
     }
 
     [AvaloniaFact]

@@ -5,6 +5,7 @@ using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
 using FileBunker.Jobs;
 using FileBunker.Kern;
@@ -69,6 +70,42 @@ public class MenueTests : Programm
         var eintrag = Verlauf.Laden(new JobSpeicher(), JobsGespeichert()[0])[0];
         Assert.Equal((VerlaufArt.Wiederherstellung, JobStatus.Ok), (eintrag.Art, eintrag.Status));
         Assert.Equal(2, Zeile(fenster, "Dokumente").Verlauf.Count);
+    }
+
+    /// <summary>Ein Ziel, das eine Version erst liefert, wenn der Test es erlaubt.</summary>
+    private sealed class WartendesZiel(IZiel innen, string wartet, Task frei) : WeiterleitendesZiel(innen)
+    {
+        public bool Geliefert { get; private set; }
+        public override async Task<byte[]> LesenAsync(string name, CancellationToken abbruch)
+        {
+            if (name != wartet) return await base.LesenAsync(name, abbruch);
+            await frei;
+            try { return await base.LesenAsync(name, abbruch); }
+            finally { Geliefert = true; }
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Spaet_geladene_Version_ersetzt_die_gewaehlte_nicht()
+    {
+        var archiv = await Archiv.OeffnenAsync(new LokalesZiel(Ziel), "geheimgeheim", null, true);
+        await archiv.SichernAsync([Quelle], new SicherungsOptionen(), null);
+        File.WriteAllText(Path.Combine(Quelle, "zweiter.txt"), "Zweiter");
+        await archiv.SichernAsync([Quelle], new SicherungsOptionen(), null);
+        var frei = new TaskCompletionSource();
+        var ziel = new WartendesZiel(new LokalesZiel(Ziel), (await archiv.VersionenAsync())[0].Name, frei.Task);
+        var wh = new WiederherstellenFenster("Dokumente", Ziel, _ => Archiv.OeffnenAsync(ziel, "geheimgeheim"));
+        wh.Show();
+        await wh.LadenAsync();
+        // Die ältere Version lädt langsam, die neueste ist schon wieder gewählt, bevor jene ankommt.
+        var auswahl = Element<ComboBox>(wh, "VersionAuswahl");
+        auswahl.SelectedIndex = 1;
+        auswahl.SelectedIndex = 0;
+        await Warten(() => wh.Status != Sprache.T("wh_laden"));
+        frei.SetResult();
+        await Warten(() => ziel.Geliefert);
+        for (var i = 0; i < 10; i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(20); }
+        Assert.Equal(2, wh.Wurzeln.Single().Alle().Count(k => !k.IstOrdner));
     }
 
     [AvaloniaFact]

@@ -55,10 +55,11 @@ public sealed class Sitzung : IAsyncDisposable
 	{
 		if (_pipe is null)
 		{
-			_pipe = new NamedPipeClientStream(".", "FileBunker.Schattenkopie", PipeDirection.InOut, PipeOptions.Asynchronous);
+			var pipe = new NamedPipeClientStream(".", "FileBunker.Schattenkopie", PipeDirection.InOut, PipeOptions.Asynchronous);
 			// Connects lazily on first use and gives up after five seconds if the service is not
-			// there.
-			await _pipe.ConnectAsync(5000, abbruch);
+			// there; only a connected pipe is kept, so the next drive tries again.
+			await pipe.ConnectAsync(5000, abbruch);
+			_pipe = pipe;
 			_leser = new StreamReader(_pipe, new System.Text.UTF8Encoding(false), false, 4096, leaveOpen: true);
 			_schreiber = new StreamWriter(_pipe, new System.Text.UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true };
 		}

@@ -53,10 +53,12 @@ public static partial class Wmi
 		1 => "Zugriff verweigert (Code 1).",
 		3 => "Laufwerk unterstützt keine Schattenkopien (Code 3).",
 		5 => "Laufwerk unterstützt keine Schattenkopien (Code 5).",
-		6 => "Es läuft schon eine Schattenkopie (Code 6). Später nochmals versuchen.",
-		10 => "Zu viele Schattenkopien auf dem Laufwerk (Code 10).",
+		6 => "Zu wenig freier Platz für die Schattenkopie (Code 6).",
+		8 => "Zu viele Schattenkopien auf dem Laufwerk (Code 8).",
+		9 => "Es läuft schon eine Schattenkopie (Code 9). Später nochmals versuchen.",
+		10 => "Der Schattenkopie-Anbieter hat abgelehnt (Code 10).",
 		11 => "Schattenkopie-Dienst von Windows ist beschäftigt (Code 11).",
-		12 => "Zu wenig freier Platz für die Schattenkopie (Code 12).",
+		12 => "Fehler im Schattenkopie-Anbieter (Code 12).",
 		_ => $"Schattenkopie fehlgeschlagen (Code {code}).",
 	};
 }
