@@ -1,30 +1,19 @@
-using System.Text.Json.Serialization;
 namespace FileBunker.Schattenkopie;
 
 /// <summary>
-/// Eine Anfrage an den Dienst, eine Zeile JSON über die lokale Leitung.
-/// Der Dienst legt Schattenkopien im Auftrag anderer an, deshalb darf jeder auf dieser Leitung
-/// nur diese beiden Befehle für ein einziges Laufwerk auslösen. Zu löschen ist nur,
-/// was über dieselbe Verbindung entstanden ist.
+/// Gemeinsamer Vertrag zwischen FileBunker und dem Schattenkopie-Dienst.
 /// </summary>
-public class Anfrage
+public static class Protokoll
 {
-	/// <summary>
-	/// Any other value is answered with Ok and does nothing.
-	/// </summary>
-	[JsonPropertyName("befehl")] public string Befehl { get; set; } = ""; // "erstellen" | "loeschen"
-	[JsonPropertyName("laufwerk")] public string Laufwerk { get; set; } = "";
-	[JsonPropertyName("id")] public string Id { get; set; } = "";
-}
+    /// <summary>Dienstname im Dienststeuerungs-Verwalter ("Dienste").</summary>
+    public const string DienstName = "FileBunkerSchattenkopie";
 
-public class Antwort
-{
-	[JsonPropertyName("ok")] public bool Ok { get; set; }
-	[JsonPropertyName("fehler")] public string Fehler { get; set; } = "";
-	[JsonPropertyName("id")] public string Id { get; set; } = "";
-	[JsonPropertyName("geraet")] public string Geraet { get; set; } = ""; // \\?\GLOBALROOT\...
-	/// <summary>
-	/// Always 1 as sent by the service.
-	/// </summary>
-	[JsonPropertyName("version")] public int Version { get; set; } = 1;
+    /// <summary>Anzeigename im Dienstverwalter.</summary>
+    public const string AnzeigeName = "FileBunker Schattenkopie";
+
+    /// <summary>Der Name der Pipe, auf der der Dienst zuhoert.</summary>
+    public const string PipeName = "FileBunker.Schattenkopie";
+
+    /// <summary>Die Protokollversion.</summary>
+    public const int Version = 1;
 }

@@ -8,7 +8,7 @@ namespace FileBunker;
 
 public partial class JobAssistent : Window
 {
-    /// <summary>Das Fenster entsteht in Code (JobAssistentpos.cs), nicht aus einer .axaml.</summary>
+    /// <summary>Das Fenster entsteht in Code (JobAssistent.Oberflaeche.cs), nicht aus einer .axaml.</summary>
     private void InitializeComponent() => OberflaecheAufbauen();
 
     // Die benannten Elemente aus OberflaecheAufbauen, über ihren Namen im NameScope gefunden.
