@@ -48,7 +48,7 @@ public sealed partial class Archiv
     public IReadOnlyList<string> Probleme => _probleme;
 
     public static Task<bool> VorhandenAsync(IZiel ziel, CancellationToken abbruch = default)
-        => ziel.ExistiertAsync("filebunker.json", abbruch);
+        => ziel.ExistiertAsync(Archivkopf.Dateiname, abbruch);
 
     /// <summary>
     /// Öffnet ein Archiv oder legt es (ohne Rückfrage) neu an. Ob angelegt werden soll,
@@ -58,15 +58,15 @@ public sealed partial class Archiv
                                                   bool anlegen = false, CancellationToken abbruch = default)
     {
         Schluessel schluessel;
-        if (await ziel.ExistiertAsync("filebunker.json", abbruch))
+        if (await ziel.ExistiertAsync(Archivkopf.Dateiname, abbruch))
         {
-            var kopf = Archivkopf.AusBytes(await ziel.LesenAsync("filebunker.json", abbruch));
+            var kopf = Archivkopf.AusBytes(await ziel.LesenAsync(Archivkopf.Dateiname, abbruch));
             schluessel = Schluessel.Oeffnen(passwort, kopf);
         }
         else if (anlegen)
         {
             (schluessel, var neu) = Schluessel.Neu(passwort);
-            await ziel.SchreibenAsync("filebunker.json", neu.AlsBytes(), abbruch);
+            await ziel.SchreibenAsync(Archivkopf.Dateiname, neu.AlsBytes(), abbruch);
         }
         else
         {
@@ -374,8 +374,7 @@ public sealed partial class Archiv
             var code = e.HResult & 0xFFFF;
             return code is 32 or 33;          // SHARING_VIOLATION / LOCK_VIOLATION
         }
-        var unix = e.HResult;
-        return unix is 11 or 35;              // EAGAIN / EDEADLK
+        return e.HResult is 11 or 35;              // EAGAIN / EDEADLK
     }
 
     private static string Normalisieren(string ordner)
@@ -636,7 +635,7 @@ public sealed partial class Archiv
 
         var entfernen = new List<string>();
         var neuPacken = new List<string>();
-        var kramig = new List<string>();
+        var kleine = new List<string>();
         foreach (var (paket, index) in _pakete)
         {
             // A block counts as part of a pack only where _karte points to it. Copies left over in
@@ -647,11 +646,11 @@ public sealed partial class Archiv
             else if (bloecke.Sum(b => (long)b.Laenge) < index.Groesse / 2)
                 neuPacken.Add(paket);              // halb leer: umpacken
             else if (index.Groesse < PaketGroesse / 4)
-                kramig.Add(paket);
+                kleine.Add(paket);
         }
         // Small packs are merged only when there are at least ten of them, so a few small
         // leftovers do not cause a full rewrite on every run.
-        if (kramig.Count >= 10) neuPacken.AddRange(kramig);
+        if (kleine.Count >= 10) neuPacken.AddRange(kleine);
 
         foreach (var paket in entfernen)
             await PaketLoeschenAsync(paket, abbruch);

@@ -5,8 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace FileBunker.Kern;
 
-using B=BeschaedigtException;
-
 /// <summary>
 /// Der Kopf eines Archivs – unverschlüsselt.
 /// </summary>
@@ -35,10 +33,10 @@ public class Archivkopf
     public static Archivkopf AusBytes(byte[] daten)
     {
         // JSON "null" deserializes to null and is reported as damage, not returned.
-        var a=JsonSerializer.Deserialize<Archivkopf>(daten)??throw new B("Archivkopf ist leer.");
-        if(a.Programm!="FileBunker")throw new B("Kein FileBunker-Archiv.");
+        var a=JsonSerializer.Deserialize<Archivkopf>(daten)??throw new BeschaedigtException("Archivkopf ist leer.");
+        if(a.Programm!="FileBunker")throw new BeschaedigtException("Kein FileBunker-Archiv.");
         // Older formats pass, and newer ones are refused so their fields are not silently dropped.
-        if(a.Format>AktuellesFormat)throw new B($"Archivformat {a.Format} ist neuer als diese FileBunker-Version.");
+        if(a.Format>AktuellesFormat)throw new BeschaedigtException($"Archivformat {a.Format} ist neuer als diese FileBunker-Version.");
         return a;
     }
 }

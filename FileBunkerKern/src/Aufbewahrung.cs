@@ -47,16 +47,16 @@ public class Aufbewahrung
         {
             // Example: newest at the 10th with AlleTage=2 gives a cutoff on the 8th at the same
             // clock time, and older entries stop the loop.
-            DateTime q=zeiten[reihe[0]].AddDays(-AlleTage);
+            DateTime grenze=zeiten[reihe[0]].AddDays(-AlleTage);
             foreach(var i in reihe)
             {
-                if(zeiten[i]<q)break;
+                if(zeiten[i]<grenze)break;
                 bleiben.Add(i);
             }
         }
         // Keeps the newest version of each period until the given number of distinct periods is
         // reached. The sets add up, so one version can count for several tiers.
-        void ls(int anzahl,Func<DateTime,string> zeitraum)
+        void JeZeitraum(int anzahl,Func<DateTime,string> zeitraum)
         {
             if(anzahl<=0)return;
             var je=new HashSet<string>();
@@ -66,11 +66,11 @@ public class Aufbewahrung
                 if(je.Count>=anzahl)return;
             }
         }
-        ls(Tage,z=>z.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));
+        JeZeitraum(Tage,z=>z.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture));
         // ISO week year, so late December days can fall in week 1 of the next year.
-        ls(Wochen,z=>$"{ISOWeek.GetYear(z)}-W{ISOWeek.GetWeekOfYear(z)}");
-        ls(Monate,z=>z.ToString("yyyy-MM",CultureInfo.InvariantCulture));
-        ls(Jahre,z=>z.Year.ToString(CultureInfo.InvariantCulture));
+        JeZeitraum(Wochen,z=>$"{ISOWeek.GetYear(z)}-W{ISOWeek.GetWeekOfYear(z)}");
+        JeZeitraum(Monate,z=>z.ToString("yyyy-MM",CultureInfo.InvariantCulture));
+        JeZeitraum(Jahre,z=>z.Year.ToString(CultureInfo.InvariantCulture));
         return bleiben;
     }
 

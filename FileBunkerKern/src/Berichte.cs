@@ -1,9 +1,9 @@
 namespace FileBunker.Kern;
 
-/// Bericht einer Sicherungsserie: NeueBytes zählt nur neu abgelegte Daten
-/// (§7.9); Unveraendert zählt unveränderte Dateien.
+/// Bericht einer Sicherungsserie: NeueBytes zählt nur neu abgelegte Daten;
+/// Unveraendert zählt unveränderte Dateien.
 /// AusSchattenkopie nennt die Zahl der Dateien, die über eine Schattenkopie
-/// gelesen wurden (§7.6.4).
+/// gelesen wurden.
 public record BackupBericht(
     string Version,
     long Dateien,

@@ -18,8 +18,8 @@ internal static class Formate
     {
         try
         {
-            var ak=Verschluesselung.Auspacken(s.Daten,daten);
-            return JsonSerializer.Deserialize<T>(ak,Optionen)??throw new BeschaedigtException(name+" ist leer.");
+            var klartext=Verschluesselung.Auspacken(s.Daten,daten);
+            return JsonSerializer.Deserialize<T>(klartext,Optionen)??throw new BeschaedigtException(name+" ist leer.");
         }
         catch(JsonException){throw new BeschaedigtException(name+" ist beschädigt.");}
         catch(BeschaedigtException e){throw new BeschaedigtException(name+": "+e.Message);}

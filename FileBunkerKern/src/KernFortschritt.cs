@@ -3,7 +3,7 @@ namespace FileBunker.Kern;
 /// <summary>Die Phasen, die der Kern meldet.</summary>
 public enum Phase { Vorbereiten, Dateien, Pruefen, Aufraeumen, Zurueckholen, Fertig }
 
-/// Ein einzelnes Fortschrittsereignis (§7.12): Phase, Mengen, Anteil und gerade
+/// Ein einzelnes Fortschrittsereignis: Phase, Mengen, Anteil und gerade
 /// behandelte Datei. Der Anteil richtet sich nach den Bytes, ohne Gesamtgröße
 /// nach der Zahl der Dateien.
 public record KernFortschritt(

@@ -15,7 +15,7 @@ public class SicherungsOptionen
     /// </summary>
     public Ausnahmen Ausnahmen { get; set; } = Ausnahmen.Keine;
 
-    /// Öffnet eine gesperrte Quelldatei zum Lesen (§7.6.3 Stufe 2).
+    /// Öffnet eine gesperrte Quelldatei zum Lesen.
     /// Null, wenn dafür kein Verfahren zur Verfügung steht.
     public Func<string, CancellationToken, Task<Stream>>? GesperrteOeffnen { get; set; }
 }

@@ -49,7 +49,7 @@ public static class Spiegel
     /// Liest Quelle und Ziel ein, legt fehlende Ordner an, kopiert abweichende Dateien, räumt entfernte
     /// Einträge ab und leert zum Schluss den Papierkorb nach der eingestellten Aufbewahrung.
     /// </summary>
-    private static SpiegelBericht Spiegeln(string quelle, string ziel, SpiegelOptionen o,
+    private static SpiegelBericht Spiegeln(string quelle, string ziel, SpiegelOptionen optionen,
         IProgress<KernFortschritt>? fortschritt, CancellationToken abbruch)
     {
         if (!Directory.Exists(quelle)) throw new QuelleFehltException(quelle);
@@ -62,14 +62,14 @@ public static class Spiegel
         fortschritt?.Report(new KernFortschritt(Phase.Vorbereiten, 0, 0, 0, 0, ""));
 
         var a = new Bestand();
-        Einlesen(quelle, "", a, o.Ausnahmen, warnungen, istZiel: false, abbruch);
+        Einlesen(quelle, "", a, optionen.Ausnahmen, warnungen, istZiel: false, abbruch);
         Directory.CreateDirectory(ziel);
         var b = new Bestand();
-        Einlesen(ziel, "", b, o.Ausnahmen, warnungen, istZiel: true, abbruch);
+        Einlesen(ziel, "", b, optionen.Ausnahmen, warnungen, istZiel: true, abbruch);
 
         // Absicherung gegen einen leeren Quellordner: kommt aus der Quelle gar nichts, darf das Ziel
         // nicht in einem Rutsch leer gefegt werden.
-        var loeschen = o.Loeschen;
+        var loeschen = optionen.Loeschen;
         // Only the source file count matters: a source holding only empty folders also triggers
         // this and nothing at all is copied, created or removed, and the recycle folder is not
         // purged either.
@@ -86,7 +86,7 @@ public static class Spiegel
         // for progress.
         var ausstehend = a.Dateien.Where(p => !Gleich(p.Value, b.Dateien.GetValueOrDefault(p.Key))).ToList();
         long ausstehendBytes = ausstehend.Sum(p => p.Value.Laenge);
-        var heute = o.Jetzt();
+        var heute = optionen.Jetzt();
 
         // Entfernen eines Eintrags im Ziel: in den Datumsordner des Papierkorbs verschieben oder löschen.
         bool Entfernen(string relativ, bool istOrdner)
@@ -98,11 +98,11 @@ public static class Spiegel
                 if (loeschen == SpiegelLoeschen.Papierkorb)
                 {
                     // relativ unverändert unter dem Datumsordner: der Pfad im Papierkorb zeigt die Lage im Ziel
-                    var ziel2 = Path.Combine(ziel, PapierkorbName, heute.ToString("yyyy-MM-dd"), relativ);
-                    ziel2 = FreierName(ziel2);
-                    Directory.CreateDirectory(Path.GetDirectoryName(ziel2)!);
-                    if (istOrdner) Directory.Move(pfad, ziel2);
-                    else { Beschreibbar(pfad); File.Move(pfad, ziel2); }
+                    var imKorb = Path.Combine(ziel, PapierkorbName, heute.ToString("yyyy-MM-dd"), relativ);
+                    imKorb = FreierName(imKorb);
+                    Directory.CreateDirectory(Path.GetDirectoryName(imKorb)!);
+                    if (istOrdner) Directory.Move(pfad, imKorb);
+                    else { Beschreibbar(pfad); File.Move(pfad, imKorb); }
                     papierkorb++;
                 }
                 else if (istOrdner)
@@ -149,24 +149,24 @@ public static class Spiegel
             fortschritt?.Report(new KernFortschritt(Phase.Dateien, bisher, ausstehend.Count, bytesBisher, ausstehendBytes, relativ));
 
             var pfad = Path.Combine(quelle, relativ);
-            var ziel2 = Path.Combine(ziel, relativ);
+            var zielPfad = Path.Combine(ziel, relativ);
             // Copying goes to a temporary sibling first and is then moved over the target, so an
             // interrupted copy never leaves a half-written file under the real name; leftovers are
             // deleted the next time the target is read.
-            var tempPfad = ziel2 + TempEndung;
+            var tempPfad = zielPfad + TempEndung;
             try
             {
                 // A folder standing where a file belongs is removed whole, into the recycle folder
                 // or deleted, before the file can take its place.
-                if (Directory.Exists(ziel2))
+                if (Directory.Exists(zielPfad))
                 {
                     if (loeschen == SpiegelLoeschen.Nie || !Entfernen(relativ, istOrdner: true))
                     {
-                        warnungen.Add($"{ziel2}: In B liegt ein Ordner mit dem Namen dieser Datei.");
+                        warnungen.Add($"{zielPfad}: In B liegt ein Ordner mit dem Namen dieser Datei.");
                         continue;
                     }
                 }
-                Directory.CreateDirectory(Path.GetDirectoryName(ziel2)!);
+                Directory.CreateDirectory(Path.GetDirectoryName(zielPfad)!);
 
                 File.Copy(pfad, tempPfad, overwrite: true);
                 // The write time is set on the copy before the move so the next run compares equal
@@ -174,8 +174,8 @@ public static class Spiegel
                 File.SetLastWriteTimeUtc(tempPfad, quell.Geaendert);
                 // File.Move with overwrite can fail on a read-only target, so the attribute is
                 // cleared first.
-                if (File.Exists(ziel2)) Beschreibbar(ziel2);
-                File.Move(tempPfad, ziel2, overwrite: true);
+                if (File.Exists(zielPfad)) Beschreibbar(zielPfad);
+                File.Move(tempPfad, zielPfad, overwrite: true);
 
                 if (b.Dateien.ContainsKey(relativ)) geaendert++; else neu++;
                 kopiert += quell.Laenge;
@@ -218,7 +218,7 @@ public static class Spiegel
         }
 
         // Der Papierkorb wächst mit jedem Lauf; alte Datumsordner werden hier geleert.
-        PapierkorbLeeren(ziel, o.PapierkorbTage, heute, warnungen);
+        PapierkorbLeeren(ziel, optionen.PapierkorbTage, heute, warnungen);
 
         fortschritt?.Report(new KernFortschritt(Phase.Fertig, ausstehend.Count, ausstehend.Count, ausstehendBytes,
             ausstehendBytes, ""));

@@ -25,8 +25,8 @@ public static class Verschluesselung
         // A fresh random nonce per record keeps the nonce from repeating under one key.
         Span<byte> nonce = ausgabe.AsSpan(4, NonceLaenge); RandomNumberGenerator.Fill(nonce);
         Span<byte> cipher = ausgabe.AsSpan(16, klartext.Length);
-        Span<byte> tag = ausgabe.AsSpan(16 + klartext.Length, 16);
-        using var gcm = new AesGcm(schluessel, 16);
+        Span<byte> tag = ausgabe.AsSpan(16 + klartext.Length, TagLaenge);
+        using var gcm = new AesGcm(schluessel, TagLaenge);
         // The marker is bound as associated data, so changing the four header bytes makes the tag
         // check fail.
         gcm.Encrypt(nonce, klartext, cipher, tag, Kennzeichen);
@@ -43,11 +43,11 @@ public static class Verschluesselung
         // The ciphertext sits between the 16 header bytes (4 marker + 12 nonce) and the 16-byte
         // tag; for 100 bytes of data that is 100 − 32 = 68 bytes.
         var cipher = daten.Slice(16, daten.Length - Zusatz);
-        var tag = daten.Slice(16 + daten.Length - Zusatz, 16);
+        var tag = daten.Slice(16 + daten.Length - Zusatz, TagLaenge);
         var klartext = new byte[cipher.Length];
         try
         {
-            using var gcm = new AesGcm(schluessel, 16);
+            using var gcm = new AesGcm(schluessel, TagLaenge);
             gcm.Decrypt(nonce, cipher, tag, klartext, Kennzeichen);
         }
         catch (AuthenticationTagMismatchException)
