@@ -27,7 +27,7 @@ public class App : Application
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
             // Background start skips the splash and never sets MainWindow or shows the window; the
             // tray icon and scheduler still run.
-            if (desktop.Args?.Contains("--hintergrund") == true)
+            if (desktop.Args?.Contains(Autostart.Schalter) == true)
             {
                 Aufbauen(desktop, einstellungen);
             }

@@ -13,7 +13,7 @@ namespace FileBunker;
 //  Ihn zu streichen entfernt nur diesen Start, nichts im Programm wird
 //  angetastet.
 //
-//  Der Eintrag reicht den Schalter Schalter.Hintergrund mit.
+//  Der Eintrag reicht den Schalter --hintergrund (Schalter) mit.
 // ═══════════════════════════════════════════════════════════════════════════
 
 public static class Autostart {

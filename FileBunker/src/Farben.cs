@@ -57,12 +57,12 @@ public static class Farben
         foreach (var (name, wert) in sammlung)
             app.Resources["Farbe." + name] = new SolidColorBrush(Color.Parse(wert));
         // Die Akzentfarben von Avalonia folgen dem Design.
-        var sz = Color.Parse(sammlung["akzent"]);
+        var akzent = Color.Parse(sammlung["akzent"]);
         foreach (string n in new[] { "SystemAccentColor", "SystemAccentColorDark1",
                                      "SystemAccentColorDark2", "SystemAccentColorDark3",
                                      "SystemAccentColorLight1", "SystemAccentColorLight2",
                                      "SystemAccentColorLight3" })
-            app.Resources[n] = sz;
+            app.Resources[n] = akzent;
         // Set after the resources, so that the built-in controls switch at the same time;
         // Geaendert fires last, when everything is in place.
         app.RequestedThemeVariant = IstDunkel ? ThemeVariant.Dark : ThemeVariant.Light;

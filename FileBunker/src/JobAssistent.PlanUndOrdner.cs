@@ -8,13 +8,13 @@ namespace FileBunker;
 
 public partial class JobAssistent : Window
 {
-    private static readonly string[] BackupAblauf = { "quellen", "ziel", "passwort", "plan", "zusammenfassung" };
-    private static readonly string[] SyncAblauf = { "sync_ordner", "sync_loeschen", "plan", "zusammenfassung" };
+    private static readonly string[] BackupAblauf = { Quellen, Ziel, Passwort, Plan, Zusammenfassung };
+    private static readonly string[] SyncAblauf = { SyncOrdnerSchritt, SyncLoeschen, Plan, Zusammenfassung };
 
     private void ZeitplanVorbereiten()
     {
         // A new job starts from an active default plan; an existing job shows its saved plan.
-        var z = _neu ? new Zeitplan { Aktiv = true } : _job.Zeitplan;
+        var plan = _neu ? new Zeitplan { Aktiv = true } : _job.Zeitplan;
 
         TageLabel.Text = Sprache.T("auto_tage");
         ZeitLabel.Text = Sprache.T("auto_zeit");
@@ -40,15 +40,15 @@ public partial class JobAssistent : Window
                 Content = PlanTexte.TagKurz(tag),
                 MinWidth = 46,
                 HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center,
-                IsChecked = z.Tage.Contains(tag),
+                IsChecked = plan.Tage.Contains(tag),
             };
             knopf.Classes.Add("tag");
             _tagKnoepfe[tag] = knopf;
             TageLeiste.Children.Add(knopf);
         }
 
-        ZeitWahl.SelectedTime = System.TimeSpan.FromMinutes(z.Minute);
-        AutoHaken.IsChecked = z.Aktiv;
+        ZeitWahl.SelectedTime = TimeSpan.FromMinutes(plan.Minute);
+        AutoHaken.IsChecked = plan.Aktiv;
         AutoHaken.IsCheckedChanged += (_, _) => PlanBereichAnzeigen();
         PlanBereichAnzeigen();
     }
@@ -72,19 +72,19 @@ public partial class JobAssistent : Window
         AutostartHaken.IsEnabled = an;
     }
 
-    private System.Collections.Generic.List<System.DayOfWeek> GewaehlteTage() =>
+    private List<DayOfWeek> GewaehlteTage() =>
         _tagKnoepfe.Where(p => p.Value.IsChecked == true).Select(p => p.Key).ToList();
 
     private Zeitplan NeuerPlan() => new()
     {
         Aktiv = AutoHaken.IsChecked == true,
         Tage = GewaehlteTage(),
-        Minute = (int)(ZeitWahl.SelectedTime ?? System.TimeSpan.FromHours(12)).TotalMinutes,
+        Minute = (int)(ZeitWahl.SelectedTime ?? TimeSpan.FromHours(12)).TotalMinutes,
         GueltigAb = _job.Zeitplan.GueltigAb,
     };
 
     /// <summary>Setzt die Zeitplan-Felder und optional den Haken fürs Einstecken.</summary>
-    public void ZeitplanSetzen(bool aktiv, System.Collections.Generic.IEnumerable<System.DayOfWeek> tage,
+    public void ZeitplanSetzen(bool aktiv, IEnumerable<DayOfWeek> tage,
                                int minute, bool? einstecken = null)
     {
         // A null argument leaves the plug-in checkbox as it is.
@@ -93,7 +93,7 @@ public partial class JobAssistent : Window
         var menge = tage.ToList();
         foreach (var (tag, knopf) in _tagKnoepfe)
             knopf.IsChecked = menge.Contains(tag);
-        ZeitWahl.SelectedTime = System.TimeSpan.FromMinutes(minute);
+        ZeitWahl.SelectedTime = TimeSpan.FromMinutes(minute);
     }
 
     // --- Schritt 1 ---
@@ -105,7 +105,7 @@ public partial class JobAssistent : Window
         QuellenListe.ItemsSource = _quellen.ToList(); // neue Liste, sonst meldet sie nichts
     }
 
-    private async System.Threading.Tasks.Task OrdnerHinzufuegen()
+    private async Task OrdnerHinzufuegen()
     {
         var ordner = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
@@ -117,15 +117,15 @@ public partial class JobAssistent : Window
             // Folders without a local path are skipped, and duplicates are dropped regardless of
             // letter case, so "D:\Foto" and "d:\foto" count once.
             if (o.TryGetLocalPath() is { } pfad &&
-                !_quellen.Contains(pfad, System.StringComparer.OrdinalIgnoreCase))
+                !_quellen.Contains(pfad, StringComparer.OrdinalIgnoreCase))
                 _quellen.Add(pfad);
         }
         QuellenAnzeigen();
 
         // Noch kein Name: den ersten genommenen Ordnernamen vorschlagen.
         if (string.IsNullOrWhiteSpace(NameFeld.Text) && _quellen.Count > 0)
-            NameFeld.Text = System.IO.Path.GetFileName(
-                System.IO.Path.TrimEndingDirectorySeparator(_quellen[0]));
+            NameFeld.Text = Path.GetFileName(
+                Path.TrimEndingDirectorySeparator(_quellen[0]));
     }
 
     private void OrdnerEntfernen()
@@ -141,7 +141,7 @@ public partial class JobAssistent : Window
     /// Zielordner wählen. Ist der schon belegt, kommt der Jobname als Unterordner dahinter – so
     /// landet der Job in einem eigenen Ordner.
     /// </summary>
-    private async System.Threading.Tasks.Task ZielWaehlen()
+    private async Task ZielWaehlen()
     {
         var ordner = (await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
@@ -151,17 +151,17 @@ public partial class JobAssistent : Window
 
         // Only an existing, non-empty folder gets the job name appended, and only when a name is
         // entered; an empty or new folder is used as picked.
-        if (System.IO.Directory.Exists(pfad)
-            && System.IO.Directory.EnumerateFileSystemEntries(pfad).Any()
+        if (Directory.Exists(pfad)
+            && Directory.EnumerateFileSystemEntries(pfad).Any()
             && !string.IsNullOrWhiteSpace(NameFeld.Text))
-            pfad = System.IO.Path.Combine(pfad, Dateiname(NameFeld.Text));
+            pfad = Path.Combine(pfad, Dateiname(NameFeld.Text));
 
         ZielFeld.Text = pfad;
     }
 
     /// <summary>Macht aus dem Namen etwas, das als Ordnername geht.</summary>
     private static string Dateiname(string name) =>
-        new(name.Trim().Select(z => System.IO.Path.GetInvalidFileNameChars().Contains(z) ? '_' : z).ToArray());
+        new(name.Trim().Select(z => Path.GetInvalidFileNameChars().Contains(z) ? '_' : z).ToArray());
 
     private void LaufwerkAnzeigen()
     {
@@ -174,8 +174,8 @@ public partial class JobAssistent : Window
             var ziel = ZielEingabe();
             // Only local rooted paths get a drive readout; relative paths and UNC shares starting
             // with \\ leave the text empty.
-            if (!System.IO.Path.IsPathRooted(ziel) || ziel.StartsWith(@"\\")) return;
-            var laufwerk = new System.IO.DriveInfo(System.IO.Path.GetPathRoot(ziel)!);
+            if (!Path.IsPathRooted(ziel) || ziel.StartsWith(@"\\")) return;
+            var laufwerk = new DriveInfo(Path.GetPathRoot(ziel)!);
             // Drives that are not ready, such as empty card readers, would throw on the free-space
             // query.
             if (!laufwerk.IsReady) return;
@@ -183,8 +183,8 @@ public partial class JobAssistent : Window
             var frei = Anbindung.Groesse(laufwerk.AvailableFreeSpace);
             anzeige.Text = laufwerk.DriveType switch
             {
-                System.IO.DriveType.Removable => Sprache.T("laufwerk_usb", frei),
-                System.IO.DriveType.Network => Sprache.T("laufwerk_netz", frei),
+                DriveType.Removable => Sprache.T("laufwerk_usb", frei),
+                DriveType.Network => Sprache.T("laufwerk_netz", frei),
                 _ => Sprache.T("laufwerk_intern", frei),
             };
         }

@@ -361,7 +361,7 @@ public partial class JobAssistent : Window
         PapierkorbText.Text    = Sprache.T("sync_papierkorb_text");
         PapierkorbNachText.Text = Sprache.T("sync_papierkorb_nach");
         PapierkorbTageText.Text = Sprache.T("sync_papierkorb_tage");
-        LoeschenWahl.Content   = Sprache.T(SyncLoeschen);
+        LoeschenWahl.Content   = Sprache.T("sync_loeschen");
         LoeschenText.Text      = Sprache.T("sync_loeschen_text");
         NieWahl.Content        = Sprache.T("sync_nie");
         NieText.Text           = Sprache.T("sync_nie_text");
@@ -512,7 +512,7 @@ public partial class JobAssistent : Window
         {
             var kopien = (int)(VersionenFeld.Value ?? 30);
             ZusammenfassungText.Text = Sprache.T(
-                Zusammenfassung,
+                "zusammenfassung",
                 NameFeld.Text?.Trim() ?? "",
                 string.Join(", ", _quellen),
                 ZielFeld.Text?.Trim() ?? "",

@@ -66,7 +66,7 @@ public partial class JobAssistent : Window
         ZielFeld.Text = _job.Ziel;
         ZielHinweis.Text = Sprache.T("ziel_hinweis");
         PasswortText.Text = Sprache.T("schritt3_text");
-        PasswortLabel.Text = Sprache.T(Passwort);
+        PasswortLabel.Text = Sprache.T("passwort");
         Passwort2Label.Text = Sprache.T("passwort_wiederholen");
         NotiertHaken.Content = Sprache.T("passwort_notiert");
         PasswortFestText.Text = Sprache.T("passwort_fest");

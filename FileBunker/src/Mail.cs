@@ -78,7 +78,7 @@ public static class Mail {
             zeilen.AddRange(details.Select(d => "- " + d.Split('\n')[0].Trim()));
         }
         zeilen.Add("");
-        zeilen.Add("— FileBunker " + AppInfo.Version + " · dalvonex software");
+        zeilen.Add("— FileBunker " + AppInfo.Version + " · " + AppInfo.Label);
         // CRLF line ends as used in mail text.
         return (betreff, string.Join("\r\n", zeilen));
     }

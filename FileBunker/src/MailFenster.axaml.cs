@@ -227,7 +227,7 @@ public partial class MailFenster : Window
     //  Test senden, Ergebnis zeigen
     // ----------------------------------------------------------------
 
-    public async System.Threading.Tasks.Task TestSenden()
+    public async Task TestSenden()
     {
         var m = Lesen();
         // A test is run even when the box is unticked, so the check and sending always apply.

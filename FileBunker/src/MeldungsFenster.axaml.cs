@@ -65,7 +65,7 @@ public partial class MeldungsFenster : Window
 
         if (fehler)
         {
-            var rot = Application.Current?.FindResource("Farbe.rot") as Avalonia.Media.IBrush;
+            var rot = Application.Current?.FindResource("Farbe.rot") as IBrush;
             // If the resource is missing, the accent stripe from the markup stays.
             Streifen.Background = rot ?? Streifen.Background;
         }

@@ -19,22 +19,22 @@ static class Program
             // Unknown arguments fall through to the normal interface start.
             switch (args[0])
             {
-                case "--dienst":
+                case Schattenkopie.Einrichtung.SchalterDienst:
                     // Blocks until the service control manager stops the service; the interface
                     // never starts in this mode.
-                    System.ServiceProcess.ServiceBase.Run(new FileBunker.Schattenkopie.Dienst());
+                    System.ServiceProcess.ServiceBase.Run(new Schattenkopie.Dienst());
                     return;
-                case "--dienst-einrichten":
+                case Schattenkopie.Einrichtung.SchalterEinrichten:
                     // The return value of the setup becomes the process exit code.
-                    Environment.Exit(FileBunker.Schattenkopie.Einrichtung.Einrichten());
+                    Environment.Exit(Schattenkopie.Einrichtung.Einrichten());
                     return;
-                case "--dienst-entfernen":
-                    Environment.Exit(FileBunker.Schattenkopie.Einrichtung.Entfernen(true));
+                case Schattenkopie.Einrichtung.SchalterEntfernen:
+                    Environment.Exit(Schattenkopie.Einrichtung.Entfernen(true));
                     return;
             }
         }
         // läuft schon eine Instanz, endet ein zweiter Start hier
-        if (!FileBunker.EinzigeInstanz.Beanspruchen())
+        if (!EinzigeInstanz.Beanspruchen())
             return;
         // Passes the arguments on; on Windows only the service switches above are consumed.
         BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);

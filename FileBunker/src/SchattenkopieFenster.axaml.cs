@@ -38,10 +38,10 @@ public partial class SchattenkopieFenster : Window
             if (Schattenkopie.Einrichtung.IstEingerichtet || !Schattenkopie.Einrichtung.Moeglich)
                 Close();
             else
-                await AendernAsync("--dienst-einrichten");
+                await AendernAsync(Schattenkopie.Einrichtung.SchalterEinrichten);
         };
         EntfernenKnopf.Click += async (_, _) =>
-            await AendernAsync("--dienst-entfernen");
+            await AendernAsync(Schattenkopie.Einrichtung.SchalterEntfernen);
         Anzeigen();
     }
 

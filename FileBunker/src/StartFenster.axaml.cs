@@ -28,14 +28,14 @@ public partial class StartFenster : Window
         var grau = new SolidColorBrush(Color.Parse(palette["grau"]));
         var farbmodus = Farben.IstDunkel ? "dunkel" : "hell";
         // Only "en" gets its own logo file; every other language falls back to the base image.
-        var sprachfuß = Sprache.Aktuell == "en" ? "-en" : "";
+        var sprachEndung = Sprache.Aktuell == "en" ? "-en" : "";
 
-        Logo.Source = Bild($"logo-claim-{farbmodus}{sprachfuß}@2x.png");
+        Logo.Source = Bild($"logo-claim-{farbmodus}{sprachEndung}@2x.png");
         Signet.Source = Bild($"signet-{farbmodus}.png");
 
         VersionText.Text = Sprache.T("version", AppInfo.Version);
         VersionText.Foreground = grau;
-        LabelText.Text = "dalvonex software";
+        LabelText.Text = AppInfo.Label;
         LabelText.Foreground = grau;
 
         // A click anywhere in the window closes it.

@@ -53,7 +53,7 @@ public partial class UmzugFenster : Window
             // Suggests a name with today's date in yyyy-MM-dd form in the documents folder.
             DateiFeld.Text = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
-                $"FileBunker-Einstellungen-{DateTime.Now:yyyy-MM-dd}.fbsettings");
+                $"FileBunker-Einstellungen-{DateTime.Now:yyyy-MM-dd}.{Umzug.Endung}");
         }
 
         DurchsuchenKnopf.Click += async (_, _) => await DateiWaehlen();
@@ -75,14 +75,14 @@ public partial class UmzugFenster : Window
 
     private async Task DateiWaehlen()
     {
-        var typ = new FilePickerFileType(Sprache.T("umzug_dateityp")) { Patterns = ["*.fbsettings"] };
+        var typ = new FilePickerFileType(Sprache.T("umzug_dateityp")) { Patterns = [$"*.{Umzug.Endung}"] };
         if (_export)
         {
             var ziel = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
                 Title = Sprache.T("umzug_export_titel"),
                 SuggestedFileName = Path.GetFileName(DateiFeld.Text),
-                DefaultExtension = "fbsettings",
+                DefaultExtension = Umzug.Endung,
                 FileTypeChoices = [typ],
             });
             // A cancelled picker or a location without a local path leaves the field unchanged.

@@ -64,10 +64,10 @@ public partial class VerlaufFenster : Window
             var fehler = sicherungen.Count(e => e.Status is JobStatus.Fehler or JobStatus.Abgebrochen);
             // Average over successful runs only; DefaultIfEmpty(0) keeps Average from throwing
             // when there is none, which then shows "0 s".
-            var mitt = DauerText(sicherungen.Where(e => e.Status == JobStatus.Ok).Select(e => e.Sekunden).DefaultIfEmpty(0).Average());
+            var schnitt = DauerText(sicherungen.Where(e => e.Status == JobStatus.Ok).Select(e => e.Sekunden).DefaultIfEmpty(0).Average());
             // The last argument is the number of restores, since sicherungen holds everything
             // else.
-            SummeText.Text = Sprache.T(_sync ? "verlauf_summe_sync" : "verlauf_summe", sicherungen.Count, ok, fehler, mitt, eintraege.Count - sicherungen.Count);
+            SummeText.Text = Sprache.T(_sync ? "verlauf_summe_sync" : "verlauf_summe", sicherungen.Count, ok, fehler, schnitt, eintraege.Count - sicherungen.Count);
         }
 
         Liste.SelectionChanged += (_, _) => DetailsZeigen();
@@ -131,7 +131,7 @@ public partial class VerlaufFenster : Window
 
     public static string DauerText(double sekunden)
     {
-        var span = TimeSpan.FromSeconds(System.Math.Max(0, sekunden));
+        var span = TimeSpan.FromSeconds(Math.Max(0, sekunden));
         // Negative input is clamped to 0 first. Below one minute only seconds show, e.g. 42.7 ->
         // "42 s"; the fraction is cut off, not rounded.
         if (span.TotalMinutes < 1) return $"{span.Seconds} s";

@@ -444,11 +444,11 @@ public partial class WiederherstellenFenster : Window
     {
         // All state classes are removed before one is added, so only one colour state is ever
         // active on the circle and the title.
-        foreach (var small in new[] { ErgebnisKreis.Classes, ErgebnisTitel.Classes })
+        foreach (var klassen in new[] { ErgebnisKreis.Classes, ErgebnisTitel.Classes })
         {
             foreach (var c in new[] { "laeuft", "ok", "akzent", "warnung", "fehler", "neutral" })
-                small.Remove(c);
-            small.Add(zustand);
+                klassen.Remove(c);
+            klassen.Add(zustand);
         }
         ErgebnisSymbol.Text = symbol;
         // Die Prozentanzeige ist breiter als ein einzelnes Zeichen.

@@ -58,7 +58,7 @@ public static class ZielSuche
     {
         try
         {
-            var datei = Path.Combine(ordner, "filebunker.json");
+            var datei = Path.Combine(ordner, Kern.Archivkopf.Dateiname);
             if (!File.Exists(datei)) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(datei));
             // If Salz is missing, this returns null. If Salz is not a string, GetString throws and

@@ -34,7 +34,7 @@ public sealed class Dienst : ServiceBase
 	private CancellationTokenSource? _stop;
 	private Task? _lauf;
 
-	public Dienst() => ServiceName = "FileBunkerSchattenkopie";
+	public Dienst() => ServiceName = Protokoll.DienstName;
 
 	private static string Ordner => AppContext.BaseDirectory;
 	/// <summary>
@@ -99,7 +99,7 @@ public sealed class Dienst : ServiceBase
 		alle.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
 		alle.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
 		alle.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-		return NamedPipeServerStreamAcl.Create("FileBunker.Schattenkopie", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+		return NamedPipeServerStreamAcl.Create(Protokoll.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
 			PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, alle);
 	}
 
@@ -256,7 +256,7 @@ public static class Einrichtung
 	{
 		try
 		{
-			using var c = new ServiceController("FileBunkerSchattenkopie");
+			using var c = new ServiceController(Protokoll.DienstName);
 			return c.Status;
 		}
 		catch (InvalidOperationException) { return null; }
@@ -298,12 +298,12 @@ public static class Einrichtung
 			var exe = Path.Combine(Ordner, "FileBunker.exe");
 			// sc.exe needs a space after each "option=", and the path is quoted inside the quoted
 			// binPath.
-			Sc($"create FileBunkerSchattenkopie binPath= \"\\\"{exe}\\\" {SchalterDienst}\" start= delayed-auto obj= LocalSystem DisplayName= \"FileBunker Schattenkopie\"");
-			Sc("description FileBunkerSchattenkopie \"Erstellt für FileBunker Schattenkopien, damit auch geöffnete Dateien gesichert werden.\"");
+			Sc($"create {Protokoll.DienstName} binPath= \"\\\"{exe}\\\" {SchalterDienst}\" start= delayed-auto obj= LocalSystem DisplayName= \"{Protokoll.AnzeigeName}\"");
+			Sc($"description {Protokoll.DienstName} \"Erstellt für FileBunker Schattenkopien, damit auch geöffnete Dateien gesichert werden.\"");
 			// Restart after one minute on failure, with the failure count reset daily; either way
 			// it may fail without failing the setup.
-			Sc("failure FileBunkerSchattenkopie reset= 86400 actions= restart/60000", pflicht: false);
-			Sc("start FileBunkerSchattenkopie", pflicht: false);
+			Sc($"failure {Protokoll.DienstName} reset= 86400 actions= restart/60000", pflicht: false);
+			Sc($"start {Protokoll.DienstName}", pflicht: false);
 			return 0;
 		}
 		catch (Exception e) { Dienst.Protokollieren("Einrichten: " + e); return 1; }
@@ -320,13 +320,13 @@ public static class Einrichtung
 			{
 				if (status != ServiceControllerStatus.Stopped)
 				{
-					using var c = new ServiceController("FileBunkerSchattenkopie");
+					using var c = new ServiceController(Protokoll.DienstName);
 					c.Stop();
 					// Throws a timeout if the service has not stopped within 30 seconds, and that
 					// lands in the catch below.
 					c.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
 				}
-				Sc("delete FileBunkerSchattenkopie");
+				Sc($"delete {Protokoll.DienstName}");
 				// sc delete only marks the service; this waits up to about five seconds until it
 				// is really gone.
 				for (var i = 0; i < 20 && DienstStatus() is not null; i++) Thread.Sleep(250); // warten, bis der Dienst wirklich weg ist

@@ -26,5 +26,5 @@ public class Antwort
 	/// <summary>
 	/// Always 1 as sent by the service.
 	/// </summary>
-	[JsonPropertyName("version")] public int Version { get; set; } = 1;
+	[JsonPropertyName("version")] public int Version { get; set; } = Protokoll.Version;
 }

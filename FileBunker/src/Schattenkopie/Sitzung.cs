@@ -55,7 +55,7 @@ public sealed class Sitzung : IAsyncDisposable
 	{
 		if (_pipe is null)
 		{
-			var pipe = new NamedPipeClientStream(".", "FileBunker.Schattenkopie", PipeDirection.InOut, PipeOptions.Asynchronous);
+			var pipe = new NamedPipeClientStream(".", Protokoll.PipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
 			// Connects lazily on first use and gives up after five seconds if the service is not
 			// there; only a connected pipe is kept, so the next drive tries again.
 			await pipe.ConnectAsync(5000, abbruch);
